@@ -1,0 +1,14 @@
+using AMAP.Messages;
+
+namespace AMAP
+{
+    /// <summary>
+    /// Callback signatures for raw transport bytes and parsed messages.
+    /// </summary>
+    public class AmapDelegates
+    {
+        public delegate void RawDataDelegate(byte[] data);
+
+        public delegate void ReceiveDelegate(AmaMessage message);
+    }
+}

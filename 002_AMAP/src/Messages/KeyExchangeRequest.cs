@@ -1,0 +1,32 @@
+using System;
+
+namespace AMAP.Messages
+{
+    /// <summary>
+    /// Sends a public key as encoded text rather than tagged values.
+    /// </summary>
+    public class KeyExchangeRequest : AmaMessage
+    {
+        public KeyExchangeRequest()
+        {
+            Type = AmaMessageType.KeyExchangeRequest;
+            SequenceId = GetUniqueSequenceId();
+        }
+
+        public string PubKey { get; set; }
+
+        public override void FromRawMessage(AMAP.Transport.RawMessage rawMessage)
+        {
+            // The sequence id is not taken from the header, so the one from the constructor stays.
+            PubKey = Options.Encoding().GetString(rawMessage.Payload);
+        }
+
+        public override AMAP.Transport.RawMessage ToRawMessage()
+        {
+            var payload = Options.Encoding().GetBytes(PubKey);
+            var rawMessage = new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
+            { Payload = payload };
+            return rawMessage;
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace AMAP.Transport
+{
+    /// <summary>
+    /// Raised when a complete raw message arrives.
+    /// </summary>
+    public delegate void RawMessagEventHandler(object sender, RawMessageEventArgs e);
+}

@@ -1,0 +1,9 @@
+using System.Threading.Tasks;
+
+namespace IXNOLIO.AMA.DeviceService.AmaClient
+{
+    public interface ILicenseChecker
+    {
+        Task<bool> HasLicense (string upn);
+    }
+}

@@ -1,0 +1,11 @@
+namespace IXNOLIO.AMA.DeviceService.Device
+{
+    public enum KeyExchangeState
+    {
+        NotStarted,
+        InProgress,
+        Refresh,
+        Complete,
+        Canceled
+    }
+}

@@ -1,0 +1,7 @@
+namespace IXNOLIO.AMA.DeviceService.Utils
+{
+    interface IWorkstationLockHandler
+    {
+        void LockWorkStation();
+    }
+}

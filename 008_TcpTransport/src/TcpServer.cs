@@ -1,0 +1,81 @@
+using NLog;
+using System;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading.Tasks;
+using AmaUtils;
+using TcpTransport.Connection;
+
+namespace TcpTransport
+{
+    public class TcpServer
+    {
+        private static Logger Log = LogManager.GetCurrentClassLogger();
+
+        private bool stopped;
+        private TcpListener listener;
+        private TcpClient tcpClient;
+        private Socket client;
+
+        public EventHandler<TcpEventArgs> OnDataReceived;
+
+        public async void Start()
+        {
+            Log.Debug("Starting...");
+            await Task.Run(() =>
+            {
+                listener = new TcpListener(IPAddress.Any, 8888);
+                listener.Start();
+
+                Log.Debug("Waiting for a client to connect...");
+                client = listener.AcceptSocket();
+
+                while (!stopped)
+                {
+                    try
+                    {
+                        Log.Debug("Waiting for a client to send data...");
+                        byte[] buffer = new byte[1024];
+                        int bytesReceived = client.Receive(buffer);
+                        if (bytesReceived == 0)
+                        {
+                            Log.Debug("Client disconnected, waiting for a new one...");
+                            client.Close();
+                            client = listener.AcceptSocket();
+                            continue;
+                        }
+                        byte[] data = buffer.SubArray(0, bytesReceived);
+                        Log.Debug(
+                            $"Received data: {data.ToHex()} with length {bytesReceived}");
+
+                        OnDataReceived.Invoke(this, new TcpEventArgs(data));
+                    }
+                    catch (SocketException e)
+                    {
+                        Log.Error(e, $"Restarting because of {e.GetType()}");
+                        client.Close();
+                        client = listener.AcceptSocket();
+                    }
+                }
+
+                client.Close();
+                listener.Stop();
+
+                Log.Debug("Stopped.");
+            });
+        }
+
+        public void Stop()
+        {
+            Log.Debug("Stopping...");
+            stopped = true;
+            listener?.Stop();
+        }
+
+        public void Send(byte[] rawData)
+        {
+            Log.Trace("Sending " + rawData.ToHex());
+            client.Send(rawData);
+        }
+    }
+}
