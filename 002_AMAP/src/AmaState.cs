@@ -25,7 +25,20 @@ namespace AMAP
         NoKey = 9,
 
         Stationary = 10,
-        Walking = 11
-        
+        Walking = 11,
+
+        // The names the service uses for the states above.
+        AMA_STATE_LOGIN_SUCCESS = LoginSuccess,
+        AMA_STATE_LOGIN_FAILED = LoginError,
+        AMA_STATE_LOGGED_IN = LoggedIn,
+        AMA_STATE_PAIRED_WITH_ANOTHER_DEVICE = AlreadyPaired,
+        AMA_STATE_CP_READY = CpReady,
+        AMA_STATE_CP_NOT_READY = CpUnloaded,
+        AMA_STATE_CONNECTED = Paired,
+        AMA_STATE_DISCONNECTED_BY_SERVICE = Disconnect,
+        NO_KEY = NoKey,
+        WALKING = Walking,
+        DEVICE_MOVED = Walking,
+        LOCKED = LoggedOff
     }
 }

@@ -32,6 +32,7 @@ namespace AMAP.Messages
         KeyExchangeResponse = 0x0b,
         MovedRequest = 0x0c,
         StateRequest = 0x0d,
+        ActualStateRequest = StateRequest,
         NonceRequest = 0x0e,
         NonceResponse = 0x0f,
 

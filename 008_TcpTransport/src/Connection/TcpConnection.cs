@@ -38,7 +38,7 @@ namespace TcpTransport.Connection
 
         public string SystemDeviceId
         {
-            get { throw new NotSupportedException("This method is currently not supported for TCP usage!"); }
+            get { return DeviceId; }
         }
 
         public async Task<bool> DisconnectAsync()

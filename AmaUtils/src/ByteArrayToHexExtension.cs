@@ -1,6 +1,6 @@
 using System;
 
-namespace Fallback.Util
+namespace AmaUtils
 {
 
     public static class ByteArrayToHexExtension
