@@ -8,6 +8,8 @@ using Fallback.Logon;
 using Fallback.Registry;
 using Fallback.TPM;
 using Fallback.Util;
+using static AmaUtils.ByteArrayToHexExtension;
+using static AmaUtils.HexStringToByteExtension;
 using NLog;
 
 namespace Fallback
@@ -21,7 +23,7 @@ namespace Fallback
     {
         private static readonly NLog.Logger Log = LogManager.GetCurrentClassLogger();
 
-        private readonly IAmaServerClient serverClient;
+        private readonly IGartaroServerClient serverClient;
         private readonly IScepClient scepClient;
         private readonly IPkcs10Builder pkcs10Builder;
 
@@ -45,7 +47,7 @@ namespace Fallback
         /// Registry, logon helper and key storage stay null here and are set through the internal
         /// setters or created lazily.
         /// </summary>
-        public Fallback(IAmaServerClient serverClient, IScepClient scepClient, IPkcs10Builder pkcs10Builder)
+        public Fallback(IGartaroServerClient serverClient, IScepClient scepClient, IPkcs10Builder pkcs10Builder)
         {
             this.serverClient = serverClient;
             this.scepClient = scepClient;

@@ -1,4 +1,4 @@
-using Fallback.OSCalls;
+using static Fallback.Logon.OSCalls;
 
 namespace Fallback.Logon
 {

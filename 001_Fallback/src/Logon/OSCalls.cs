@@ -74,7 +74,7 @@ namespace Fallback.Logon
             }
         } 
 
-        public struct QUOTA_LIMITS { public uint PagedPoolLimit, NonPagedPoolLimit, MinimumWorkingSetSize, MaximumWorkingSetSize, PagefileLimit; public uint TimeLimit; } 
+        public struct QUOTA_LIMITS { public UIntPtr PagedPoolLimit, NonPagedPoolLimit, MinimumWorkingSetSize, MaximumWorkingSetSize, PagefileLimit; public Int64 TimeLimit; } 
 
         public struct UNICODE_STRING
         {
@@ -171,7 +171,7 @@ namespace Fallback.Logon
             out UInt32 authenticationPackage
             );
 
-        [DllImport("kernel32.dll")]
+        [DllImport("kernel32.dll", EntryPoint = "RtlMoveMemory")]
         public static extern void CopyMemory(
             IntPtr destination,
             IntPtr source,

@@ -6,6 +6,8 @@ using NLog;
 using Tpm2Lib;
 using Fallback.Registry;
 using Fallback.Util;
+using static AmaUtils.ByteArrayToHexExtension;
+using static AmaUtils.HexStringToByteExtension;
 
 namespace Fallback.TPM
 {

@@ -1,0 +1,52 @@
+/*
+ * Stand-in for the Windows system DLLs (crypt32, advapi32, secur32, kernel32, ...) that the
+ * product's [DllImport]s reach in a run here. Every library named in winapi.targets is this file
+ * built as lib<name>.so, so each one exports all functions below. They return plain success values;
+ * the certificate store itself is Mono's, and no logon session is made.
+ */
+#include <stdint.h>
+#include <string.h>
+
+typedef int32_t BOOL;
+typedef uint32_t NTSTATUS;
+#define STATUS_SUCCESS 0
+
+/* crypt32: certificate context properties. Mono's store keeps none, so a set is accepted and a
+   get finds no property (FALSE), as for a certificate that carries none. */
+BOOL CertSetCertificateContextProperty(void *context, int32_t propId, int32_t flags, void *data) { return 1; }
+BOOL CertGetCertificateContextProperty(void *context, uint32_t propId, void *data, uint32_t *length) { return 0; }
+
+/* advapi32 */
+static uint64_t next_luid = 1000;
+uint32_t LsaNtStatusToWinError(NTSTATUS status) { return status; }
+BOOL AllocateLocallyUniqueId(uint64_t *luid) { *luid = __sync_fetch_and_add(&next_luid, 1); return 1; }
+
+/* secur32: the LSA accepts the connection, knows every package and logs the user on. */
+NTSTATUS LsaConnectUntrusted(void **lsaHandle) { *lsaHandle = (void *)1; return STATUS_SUCCESS; }
+NTSTATUS LsaDeregisterLogonProcess(void *lsaHandle) { return STATUS_SUCCESS; }
+NTSTATUS LsaLookupAuthenticationPackage(void *lsaHandle, void *packageName, uint32_t *package)
+{
+    *package = 0;
+    return STATUS_SUCCESS;
+}
+
+/* QUOTA_LIMITS: five SIZE_T and a LARGE_INTEGER. */
+typedef struct { size_t limits[5]; int64_t timeLimit; } QUOTA_LIMITS;
+
+NTSTATUS LsaLogonUser(void *lsaHandle, void *originName, int32_t logonType, uint32_t package,
+                      void *authInfo, uint32_t authInfoLength, void *localGroups, void *sourceContext,
+                      void **profileBuffer, uint32_t *profileBufferLength, uint64_t *logonId,
+                      void **token, QUOTA_LIMITS *quotas, NTSTATUS *subStatus)
+{
+    *profileBuffer = 0;
+    *profileBufferLength = 0;
+    AllocateLocallyUniqueId(logonId);
+    *token = 0;
+    memset(quotas, 0, sizeof(QUOTA_LIMITS));
+    *subStatus = STATUS_SUCCESS;
+    return STATUS_SUCCESS;
+}
+
+/* kernel32 */
+void RtlMoveMemory(void *destination, const void *source, size_t length) { memmove(destination, source, length); }
+void RtlFillMemory(void *destination, size_t length, uint8_t fill) { memset(destination, fill, length); }
