@@ -8,7 +8,7 @@ using IXNOLIO.AMA.DongleTransport.Handler;
 using IXNOLIO.AMA.Transport;
 using IXNOLIO.AMA.Transport.Advertisements;
 using IXNOLIO.AMA.Transport.Cache;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using AmaUtils;
 using NLog;
 

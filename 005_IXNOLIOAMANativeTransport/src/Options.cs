@@ -16,8 +16,8 @@ namespace IXNOLIO.AMA.NativeTransport
         public const int TIMEOUT_NO_ADVERTISEMENTS = 40;
 
         /// <summary>
-        /// Compared directly against the RSSI in dBm.
+        /// Compared directly against the RSSI in dBm; weaker signals are dropped.
         /// </summary>
-        public const int SIGNAL_THRESHOLD = 90;
+        public const int SIGNAL_THRESHOLD = -90;
     }
 }

@@ -31,11 +31,11 @@ namespace AmaUtils
 
         /// <summary>
         /// The bytes of the UUID in reverse order as uppercase hex, as they appear in advertisement
-        /// data.
+        /// data: its written byte order reversed, not Guid.ToByteArray's mixed order.
         /// </summary>
         public string SystemUuidAsReverseString()
         {
-            byte[] bytes = SystemUuid.ToByteArray();
+            byte[] bytes = SystemUuid.ToString("N").ToByteArray();
             Array.Reverse(bytes);
             return bytes.ToHex();
         }

@@ -20,6 +20,13 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
 
         private readonly ComDataParser comDataParser;
 
+        // The frame being parsed; kept between calls, since its payload can come in a later chunk.
+        private byte type = 0;
+        private ushort classCode = 0xFF;
+        private ushort methodCode = 0xFF;
+        private byte length = 0;
+        private byte[] data = null;
+
         public event EventHandler<HciEventArgs> HciEventReceived;
 
 
@@ -44,17 +51,17 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
         
         private void HandleReceivedData()
         {
-            byte type = 0;
-            ushort classCode = 0xFF;
-            ushort methodCode = 0xFF;
-            byte length = 0;
-            byte[] data = null;
-
             // Each ParseData call takes at most one token, so the loop runs until the queue is
             // empty or a partial payload is waiting.
             while (comDataParser.GetDataSize() > 0)
             {
+                var sizeBefore = comDataParser.GetDataSize();
                 var packageFound = comDataParser.ParseData(ref type, ref classCode, ref methodCode, ref length, ref data);
+                if (!packageFound && comDataParser.GetDataSize() == sizeBefore)
+                {
+                    // Nothing was taken: the payload is partial and waits for the next chunk.
+                    break;
+                }
 
                 if (packageFound)
                 {

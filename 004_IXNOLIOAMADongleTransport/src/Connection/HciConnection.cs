@@ -7,7 +7,7 @@ using IXNOLIO.AMA.DongleTransport.GATT;
 using IXNOLIO.AMA.DongleTransport.HCI.Command;
 using IXNOLIO.AMA.DongleTransport.HCI.Event;
 using IXNOLIO.AMA.Transport.Connection;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using AMAP;
 using AmaUtils;
 using NLog;
@@ -58,7 +58,7 @@ namespace IXNOLIO.AMA.DongleTransport.Connection
         public TaskCompletionSource<bool> DisconnectionTaskCompletionSource { get; set; }
         
         
-        public string SystemDeviceId => throw new NotSupportedException("This method is currently not supported for Dongle usage!");
+        public string SystemDeviceId => DeviceId;
         
         public bool Reconnecting { get; }
         

@@ -6,7 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using NLog;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using IXNOLIO.AMA.DongleTransport.Connection;
 
 namespace IXNOLIO.AMA.DongleTransport.Handler

@@ -1,7 +1,7 @@
 using IXNOLIO.AMA.DongleTransport.Advertisements;
 using IXNOLIO.AMA.Transport.Advertisements;
 using IXNOLIO.AMA.Transport.Connection;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using System;
 using System.Threading.Tasks;
 using NLog;

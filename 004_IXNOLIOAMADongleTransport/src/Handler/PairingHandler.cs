@@ -2,7 +2,7 @@ using NLog;
 using IXNOLIO.AMA.DongleTransport.Advertisements;
 using IXNOLIO.AMA.DongleTransport.Connection;
 using IXNOLIO.AMA.Transport.Advertisements;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

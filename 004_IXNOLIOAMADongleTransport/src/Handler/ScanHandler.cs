@@ -3,7 +3,7 @@ using IXNOLIO.AMA.DongleTransport.Connection;
 using IXNOLIO.AMA.Transport.Advertisements;
 using IXNOLIO.AMA.Transport.Cache;
 using IXNOLIO.AMA.Transport.Connection;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using System;
 using System.Threading.Tasks;
 using NLog;

@@ -2,7 +2,7 @@ using System.Threading.Tasks;
 using IXNOLIO.AMA.NativeTransport.Advertisements;
 using IXNOLIO.AMA.NativeTransport.Connection;
 using IXNOLIO.AMA.Transport.Connection;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using NLog;
 
 namespace IXNOLIO.AMA.NativeTransport.Handler

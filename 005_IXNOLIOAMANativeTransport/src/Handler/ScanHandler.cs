@@ -3,7 +3,7 @@ using IXNOLIO.AMA.NativeTransport.Advertisements;
 using IXNOLIO.AMA.NativeTransport.Connection;
 using IXNOLIO.AMA.Transport.Connection;
 using IXNOLIO.AMA.Transport.Cache;
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 using NLog;
 
 namespace IXNOLIO.AMA.NativeTransport.Handler

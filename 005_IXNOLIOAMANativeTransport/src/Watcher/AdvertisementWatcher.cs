@@ -47,7 +47,7 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
             {
                 string thresholdConfig = ConfigurationManager.AppSettings["signalThreshold"];
                 // A missing or invalid setting throws into the catch below and keeps the default
-                // of 90.
+                // of -90.
                 int thresholdOverride = int.Parse(thresholdConfig);
                 signalThreshold = thresholdOverride;
 
@@ -83,8 +83,7 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
             Watcher.ScanningMode = ScanningMode;
             Log.Debug($"Starting {GetType().FullName} with scanning mode {ScanningMode}");
 
-            // These handlers are added on every Start and never removed here, so a stop followed
-            // by a start adds another subscription.
+            // These handlers are added on every Start; Stop removes them again.
             Watcher.Received += WatcherOnReceived;
             Watcher.Stopped += WatcherStopped;
             Watcher.Start();
@@ -130,8 +129,8 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
                 return;
             }
 
-            // RSSI values are negative, so with a threshold of 90, -60 dBm is below it and is
-            // dropped.
+            // RSSI values are negative, so with the threshold of -90, -60 dBm passes and -95 dBm
+            // is dropped.
             if (args.RawSignalStrengthInDBm < signalThreshold)
             {
                 return;

@@ -1,4 +1,4 @@
-using IXNOLIO.AMA.Transport.TransportDelegates;
+using static IXNOLIO.AMA.Transport.TransportDelegates;
 
 namespace IXNOLIO.AMA.NativeTransport.Watcher
 {
