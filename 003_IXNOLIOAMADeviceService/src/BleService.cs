@@ -556,7 +556,7 @@ namespace IXNOLIO.AMA.DeviceService
 
             IDeviceFactory devFactory = new DeviceFactory();
             ILicenseChecker licenseChecker = new LicenseChecker(new AmaServerClient());
-            AmaClient = new AmaClient(devFactory, new Fallback.Fallback(), licenseChecker);
+            AmaClient = new AmaClient.AmaClient(devFactory, new Fallback.Fallback(), licenseChecker);
             new AmaClientState().Restore(AmaClient, 60000);
 
             IPipeCryptor pipeCryptor = new PipeCryptor();

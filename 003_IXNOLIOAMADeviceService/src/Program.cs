@@ -74,11 +74,11 @@ namespace IXNOLIO.AMA.DeviceService
         /// Given command line arguments, it will either attemp to install, uninstall or run the service
         /// <para>Please note that we we run as a service, the 'working directory' will be %WINDIR%\system32 </para>
         /// </summary>
+        [STAThread]
         private static void Main(string[] args)
         {
             // COM security is process-wide and must be set before the process marshals any COM
             // interface; a later call fails with RPC_E_TOO_LATE.
-            Thread.CurrentThread.ApartmentState = ApartmentState.STA;
             // call the function as early as possible (highly recommended by Microsoft)
             int result = CoInitializeSecurity(IntPtr.Zero, -1, IntPtr.Zero, IntPtr.Zero, RpcAuthnLevel.Pkt, RpcImpLevel.Impersonate, IntPtr.Zero, EoAuthnCap.None, IntPtr.Zero);
             

@@ -1,6 +1,8 @@
 // Stand-in for the maker's NewFrontiers.ProcessUtils library (no registry serves it): only the
 // members the product calls, done with plain .NET. Here the service runs as the logged-on user, so
 // "the current user" is the process's own identity.
+using System;
+using System.Diagnostics;
 using System.Security.Principal;
 using NLog;
 
@@ -48,6 +50,37 @@ namespace NewFrontiers.ProcessUtils
             impersonation.Undo();
             impersonation = null;
             return true;
+        }
+
+        /// <summary>
+        /// Starts a program in the user's session; without an application the first word of the
+        /// command line names it. False when it cannot be started.
+        /// </summary>
+        public bool CreateProcessAsCurrentUser(string application, string commandLine)
+        {
+            string arguments = commandLine;
+            if (application == null)
+            {
+                string[] parts = commandLine.Split(new[] { ' ' }, 2);
+                application = parts[0];
+                arguments = parts.Length > 1 ? parts[1] : string.Empty;
+            }
+
+            try
+            {
+                Process.Start(application, arguments);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Warn($"Could not start '{application}': {e.Message}");
+                return false;
+            }
+        }
+
+        public string GetCurrentUserProfileDirectory()
+        {
+            return Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
         }
     }
 }

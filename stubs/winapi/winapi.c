@@ -5,6 +5,7 @@
  * the certificate store itself is Mono's, and no logon session is made.
  */
 #include <stdint.h>
+#include <stdlib.h>
 #include <string.h>
 
 typedef int32_t BOOL;
@@ -50,3 +51,31 @@ NTSTATUS LsaLogonUser(void *lsaHandle, void *originName, int32_t logonType, uint
 /* kernel32 */
 void RtlMoveMemory(void *destination, const void *source, size_t length) { memmove(destination, source, length); }
 void RtlFillMemory(void *destination, size_t length, uint8_t fill) { memset(destination, fill, length); }
+
+/* kernel32: the console control handler is accepted and never called; session 1 is the console. */
+BOOL SetConsoleCtrlHandler(void *handler, BOOL add) { return 1; }
+uint32_t WTSGetActiveConsoleSessionId(void) { return 1; }
+
+/* ole32: process-wide COM security is accepted (S_OK). */
+int32_t CoInitializeSecurity(void *descriptor, int32_t authServices, void *authServiceList, void *reserved1,
+                             int32_t authnLevel, int32_t impLevel, void *authList, int32_t capabilities, void *reserved3)
+{
+    return 0;
+}
+
+/* wtsapi32: the console session's user is the user this process runs for ($USER), in UTF-16. */
+BOOL WTSQuerySessionInformationW(void *server, uint32_t sessionId, int32_t infoClass, uint16_t **buffer, uint32_t *bytes)
+{
+    const char *user = getenv("USER");
+    size_t length = user ? strlen(user) : 0;
+    uint16_t *text = calloc(length + 1, sizeof(uint16_t));
+    for (size_t i = 0; i < length; i++)
+    {
+        text[i] = (unsigned char)user[i];
+    }
+    *buffer = text;
+    *bytes = (uint32_t)((length + 1) * sizeof(uint16_t));
+    return 1;
+}
+
+void WTSFreeMemory(void *memory) { free(memory); }

@@ -3,12 +3,17 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using IXNOLIO.AMA.Transport;
 using IXNOLIO.AMA.Transport.Connection;
-using TcpTransport;
 using Xunit;
 
 namespace Tests.Tcp
 {
+    /// <summary>
+    /// Runs against the TCP target detector of the running service (port 8888 is the service's),
+    /// with its pairing handler swapped for the test's.
+    /// </summary>
+    [Collection("Service")]
     public class TcpTransportTests
     {
         internal static TcpClient Connect()
@@ -29,10 +34,10 @@ namespace Tests.Tcp
         [Fact]
         public async Task PairmeRaisesPairingAndBytesFlowBothWays()
         {
-            var detector = new TargetDetector();
+            ITargetDetector detector = TransportFactory.GetInstance().GetTargetDetector();
+            var servicePairing = detector.PairingRequested;
             var paired = new TaskCompletionSource<IConnection>();
             detector.PairingRequested = connection => { paired.TrySetResult(connection); return Task.CompletedTask; };
-            detector.Start();
             using (var client = Connect())
             {
                 var stream = client.GetStream();
@@ -49,11 +54,9 @@ namespace Tests.Tcp
 
                 stream.Write(new byte[] { 2, 0, 0 }, 0, 3);
                 Assert.Equal(new byte[] { 2, 0, 0 }, await received.Task.TimeoutAfterSeconds(5));
-
-                // The server ends its loop with the next read after Stop.
-                detector.Stop();
-                stream.Write(new byte[] { 0 }, 0, 1);
+                connection.Dispose();
             }
+            detector.PairingRequested = servicePairing;
         }
     }
 

@@ -9,9 +9,7 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Timers;
 using IXNOLIO.AMA.DeviceService.Device;
-using IXNOLIO.AMA.DeviceService.Fido;
 using IXNOLIO.AMA.DeviceService.IPC.Client;
-using IXNOLIO.AMA.DeviceService.Language;
 using IXNOLIO.AMA.DeviceService.Utils;
 using IXNOLIO.AMA.Transport.Connection;
 using AMAP;
@@ -332,7 +330,7 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
 
                 // The license is checked before the virtual card is inserted, so an unlicensed
                 // user never gets a card in the reader.
-                if (!await this.licenseChecker.VerifyUserHasLicenseAsync(this.Upn))
+                if (!await this.licenseChecker.HasLicense(this.Upn))
                 {
                     Log.Warn($"User '{this.Upn}' has no license, will not login!");
                     await this.SendStateMessageToCredentialProviderAsync(Texte.NoLicense());

@@ -7,7 +7,6 @@ using IXNOLIO.AMA.DeviceService.Utils;
 using IXNOLIO.AMA.Transport.Connection;
 using AmaUtils;
 using AmaUtils.Exceptions;
-using AmaUtils.Logging;
 using NLog;
 using Org.BouncyCastle.Security;
 using System;

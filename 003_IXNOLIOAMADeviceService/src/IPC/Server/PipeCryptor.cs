@@ -26,7 +26,7 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Server
         /// <summary>
         /// Creates a new random key and saves it in the Registry
         /// The Key will be stored as String in
-        /// HKLM\Software\ElreVo VIRTUAL\IPC\IpcSecret
+        /// HKLM\Software\ElreVo VIRTUAL\IPC\IPCSecret
         /// The access to this registry key is limited to LocalSystem
         /// </summary>
         public void CreatePipeKey()
@@ -159,7 +159,7 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Server
             }
 
             // The value name has to match SECRET_KEY_KEY exactly, or ReadKey finds no secret.
-            var hashedByteKey = ipcKey.GetValue("IpcSecret") as string;
+            var hashedByteKey = ipcKey.GetValue(SECRET_KEY_KEY) as string;
             if (string.IsNullOrEmpty(hashedByteKey))
             {
                 Log.Error("No secret available!");
