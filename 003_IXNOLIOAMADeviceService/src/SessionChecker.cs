@@ -11,7 +11,7 @@ namespace IXNOLIO.AMA.DeviceService
         private const uint NoSession = 0xFFFFFFFF;
         private const int WTSUserName = 5;
 
-        [DllImport("kernel32.dll")]
+        [DllImport("Kernel32")]
         private static extern uint WTSGetActiveConsoleSessionId();
 
         [DllImport("wtsapi32.dll", CharSet = CharSet.Unicode)]

@@ -18,6 +18,7 @@ namespace TcpTransport
         public void StartDetectingHeartbeat(IConnection device)
         {
             Log.Debug("Starting...");
+            stopped = false;
             while (!stopped)
             {
                 Thread.Sleep(3000);

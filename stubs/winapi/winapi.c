@@ -7,6 +7,8 @@
 #include <stdint.h>
 #include <stdlib.h>
 #include <string.h>
+#include <pwd.h>
+#include <unistd.h>
 
 typedef int32_t BOOL;
 typedef uint32_t NTSTATUS;
@@ -63,10 +65,11 @@ int32_t CoInitializeSecurity(void *descriptor, int32_t authServices, void *authS
     return 0;
 }
 
-/* wtsapi32: the console session's user is the user this process runs for ($USER), in UTF-16. */
+/* wtsapi32: the console session's user is the user this process runs as, in UTF-16. */
 BOOL WTSQuerySessionInformationW(void *server, uint32_t sessionId, int32_t infoClass, uint16_t **buffer, uint32_t *bytes)
 {
-    const char *user = getenv("USER");
+    struct passwd *account = getpwuid(geteuid());
+    const char *user = account ? account->pw_name : NULL;
     size_t length = user ? strlen(user) : 0;
     uint16_t *text = calloc(length + 1, sizeof(uint16_t));
     for (size_t i = 0; i < length; i++)

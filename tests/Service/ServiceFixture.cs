@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using AMAP.Security;
 using IXNOLIO.AMA.DeviceService;
@@ -12,14 +13,15 @@ namespace Tests.Service
     /// </summary>
     public class ServiceFixture
     {
-        public ServiceFixture()
+        private static readonly Lazy<BleService> Started = new Lazy<BleService>(() =>
         {
             KeyStore.IxnolioRegistrySubKey = @"SOFTWARE\AirID VIRTUAL";
-            Service = new BleService();
-            Service.Start(new string[0]);
-        }
+            var service = new BleService();
+            service.Start(new string[0]);
+            return service;
+        });
 
-        internal BleService Service { get; }
+        internal BleService Service => Started.Value;
     }
 
     [CollectionDefinition("Service")]

@@ -33,7 +33,7 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Client
             {
                 using (var pipe = new NamedPipeClientStream(".", pipeName, PipeDirection.Out))
                 {
-                    pipe.Connect(ConnectTimeout);
+                    await pipe.ConnectAsync(ConnectTimeout);
                     await pipe.WriteAsync(data, 0, data.Length);
                     pipe.Flush();
                     return true;
