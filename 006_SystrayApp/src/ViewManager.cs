@@ -71,6 +71,11 @@ namespace SystrayApp
         public void OnDeviceIdReceived(string deviceId)
         {
             Log.Debug("Received deviceId " + deviceId);
+            // The service writes the text "null" when there is no device.
+            if (deviceId == "null")
+            {
+                deviceId = null;
+            }
             this.deviceId = deviceId;
 
             //change icon to gray if there's no device id

@@ -8,19 +8,21 @@ using SystrayGUI.Certificates;
 namespace SystrayGUI {
   public partial class CertificateControl : UserControl {
     public event Action<CertificateControl> Delete;
+    public event Action<CertificateControl> Install;
     private Stopwatch doubleClickStopwatch = new Stopwatch();
 
-    public CertificateControl(CertificateInfo certificate, Action<CertificateControl> onDelete) {
+    public CertificateControl(CertificateInfo certificate, Action<CertificateControl> onDelete, Action<CertificateControl> onInstall) {
       Certificate = certificate;
       // A null onDelete leaves Delete unset, and the remove button then does nothing.
       Delete += onDelete;
+      Install += onInstall;
       InitializeComponent();
       DataContext = this;
     }
 
     public CertificateInfo Certificate { get; }
     /// <summary>
-    /// The remove button shows only while the entry is selected.
+    /// The remove and install buttons show only while the entry is selected.
     /// </summary>
     public bool Selected { set {
         if (value) {
@@ -29,10 +31,15 @@ namespace SystrayGUI {
         else { 
           btnRemove.Visibility = Visibility.Collapsed;
         }
+        btnInstall.Visibility = btnRemove.Visibility;
       } }
 
     private void BtnRemove_Click(object sender, RoutedEventArgs e) {
       Delete?.Invoke(this);
+    }
+
+    private void BtnInstall_Click(object sender, RoutedEventArgs e) {
+      Install?.Invoke(this);
     }
 
     private void StackPanel_MouseDown(object sender, MouseButtonEventArgs e) {

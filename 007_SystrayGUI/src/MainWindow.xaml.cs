@@ -60,6 +60,7 @@ namespace SystrayGUI {
             btnDeleteSelected.Visibility = CertList.SelectedItems.Count > 1
                 ? Visibility.Visible
                 : Visibility.Collapsed;
+            btnInstallSelected.Visibility = btnDeleteSelected.Visibility;
         }
 
         /// <summary>
@@ -123,7 +124,7 @@ namespace SystrayGUI {
                 // The enumeration runs on a worker thread. Each control is created and added on
                 // the UI thread, because WPF items must be touched there.
                 Dispatcher.Invoke(() => {
-                    CertList.Items.Add(new CertificateControl(certInfo, DeleteCertificate));
+                    CertList.Items.Add(new CertificateControl(certInfo, DeleteCertificate, InstallCertificate));
                     Log.Debug("Added new certificate for subject '" + certInfo.Subject + "' to list.");
                 });
             };
@@ -235,7 +236,7 @@ namespace SystrayGUI {
             EndSmartcardOperation();
         }
 
-        private async void InstallSelectedCertificates() {
+        private async void InstallSelectedCertificates(object sender, RoutedEventArgs e) {
             await BeginSmartcardOperation();
 
             foreach (CertificateControl selectedControl in CertList.SelectedItems) {

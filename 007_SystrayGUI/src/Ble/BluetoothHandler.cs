@@ -69,9 +69,8 @@ namespace SystrayGUI.Ble
                 DeviceInformationCustomPairing customPairing = deviceToPairInformation.Pairing.Custom;
                 // The handler is added on every call and is never removed.
                 customPairing.PairingRequested += HandleRequest;
-                // The pairing kind is ProvidePin, yet the handler only answers ConfirmOnly and
-                // ConfirmPinMatch. Other kinds are left unanswered.
-                DevicePairingResult result = await customPairing.PairAsync(DevicePairingKinds.ProvidePin);
+                // Offers exactly the kinds HandleRequest answers.
+                DevicePairingResult result = await customPairing.PairAsync(DevicePairingKinds.ConfirmOnly | DevicePairingKinds.ConfirmPinMatch);
                 return result.Status == DevicePairingResultStatus.Paired;
             }
             finally

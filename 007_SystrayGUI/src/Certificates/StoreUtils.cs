@@ -48,6 +48,7 @@ namespace SystrayGUI.Certificates
             {
                 using (X509Store store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
                 {
+                    store.Open(OpenFlags.ReadWrite);
                     // The private key was never accessible, so we must be able to read the key, or this 
                     // wouldn't have been in the list and we emitted an import error.
                     using (var cngKey = CngKey.Open(certificateInfo.KeyContainerName, CngProvider.MicrosoftSmartCardKeyStorageProvider))

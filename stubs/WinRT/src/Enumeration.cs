@@ -23,6 +23,7 @@ namespace Windows.Devices.Enumeration
     public enum DevicePairingResultStatus
     {
         Paired = 0,
+        NotPaired = 2,
         AlreadyPaired = 3,
         RejectedByHandler = 17
     }
@@ -97,8 +98,9 @@ namespace Windows.Devices.Enumeration
     }
 
     /// <summary>
-    /// Pairs with the ceremony the remote device asks for (its PairingKind and Pin): the
-    /// PairingRequested handlers must accept it, within their deferral if they take one.
+    /// Pairs with the ceremony the remote device asks for (its PairingKind and Pin) when the caller
+    /// offers that kind: the PairingRequested handlers must accept it, within their deferral if
+    /// they take one.
     /// </summary>
     public sealed class DeviceInformationCustomPairing
     {
@@ -113,14 +115,19 @@ namespace Windows.Devices.Enumeration
 
         public IAsyncOperation<DevicePairingResult> PairAsync(DevicePairingKinds pairingKindsSupported)
         {
-            return AsyncOperation.FromTask(PairTaskAsync());
+            return AsyncOperation.FromTask(PairTaskAsync(pairingKindsSupported));
         }
 
-        private async Task<DevicePairingResult> PairTaskAsync()
+        private async Task<DevicePairingResult> PairTaskAsync(DevicePairingKinds pairingKindsSupported)
         {
             if (remote.IsPaired)
             {
                 return new DevicePairingResult(DevicePairingResultStatus.AlreadyPaired);
+            }
+
+            if ((pairingKindsSupported & remote.PairingKind) == 0)
+            {
+                return new DevicePairingResult(DevicePairingResultStatus.NotPaired);
             }
 
             var args = new DevicePairingRequestedEventArgs(remote.PairingKind, remote.Pin);
