@@ -22,6 +22,9 @@ namespace TcpTransport
         public async void Start()
         {
             Log.Debug("Starting...");
+            // Stop makes a waiting accept throw; that ends the server rather than the process.
+            try
+            {
             await Task.Run(() =>
             {
                 listener = new TcpListener(IPAddress.Any, 8888);
@@ -63,6 +66,11 @@ namespace TcpTransport
 
                 Log.Debug("Stopped.");
             });
+            }
+            catch (Exception e) when (stopped)
+            {
+                Log.Debug($"Stopped while waiting for a client: {e.Message}");
+            }
         }
 
         public void Stop()

@@ -89,7 +89,8 @@ namespace Phone
             ICipherParameters key = Get(name).PrivateKey;
             if (pssSaltLength != null)
             {
-                var pss = new PssSigner(new RsaBlindedEngine(), new NullDigest(), DigestUtilities.GetDigest(hashAlgorithm), BitConverter.ToInt32(pssSaltLength.Concat(new byte[4]).ToArray(), 0));
+                IDigest hash = DigestUtilities.GetDigest(hashAlgorithm);
+                var pss = PssSigner.CreateRawSigner(new RsaBlindedEngine(), hash, hash, BitConverter.ToInt32(pssSaltLength.Concat(new byte[4]).ToArray(), 0), PssSigner.TrailerImplicit);
                 pss.Init(true, key);
                 pss.BlockUpdate(digest, 0, digest.Length);
                 return pss.GenerateSignature();
