@@ -11,7 +11,7 @@ namespace AmaUtils
         /// The product key, the same one the service gives AMAP's KeyStore and the tray program's
         /// Branding.RegKey names.
         /// </summary>
-        public static string SubKey { get; set; } = @"SOFTWARE\AirID VIRTUAL";
+        public const string SubKey = @"SOFTWARE\AirID VIRTUAL";
 
         public string Load(string name)
         {
