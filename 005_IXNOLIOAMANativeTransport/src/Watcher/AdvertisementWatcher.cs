@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.Linq;
 using System.Runtime.InteropServices.WindowsRuntime;
+using System.Threading.Tasks;
 using Windows.Devices.Bluetooth;
 using Windows.Devices.Bluetooth.Advertisement;
 using Windows.Devices.Radios;
@@ -65,6 +66,7 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
             Watcher = new BluetoothLEAdvertisementWatcher {ScanningMode = BluetoothLEScanningMode.Active};
 
             ConfigureWatcher();
+            WatchRadioAsync();
         }
 
         public IAdvertisementHandler Handler { get; set; }
@@ -200,10 +202,25 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
         protected abstract bool Filter(BluetoothLEAdvertisementReceivedEventArgs args);
         protected abstract AmaAdvertisement CreateAdvertisement(BluetoothLEAdvertisementReceivedEventArgs bleAdvertisement);
 
+        /// <summary>
+        /// Not awaited by the constructor; hooks RadioStateChanged once the radio is known.
+        /// </summary>
+        private async Task WatchRadioAsync()
+        {
+            var adapter = await BluetoothAdapter.GetDefaultAsync();
+            var radio = await adapter.GetRadioAsync();
+            radio.StateChanged += RadioStateChanged;
+        }
+
+        /// <summary>
+        /// A watcher the radio aborted still has its handler (its owner clears it when stopping
+        /// it); it is stopped, which unhooks what Start hooked, and started again.
+        /// </summary>
         private void RadioStateChanged(Radio sender, object args)
         {
-            if (sender.State == RadioState.On)
+            if (sender.State == RadioState.On && Handler != null)
             {
+                Stop();
                 Start();
             }
         }

@@ -1,5 +1,6 @@
 // Stand-in for the Windows Bluetooth LE stack itself: the host side behind the Windows.* stand-in
 // types of this assembly. What the real stack receives over the air comes in here.
+using System;
 using System.Collections.Generic;
 using System.Linq;
 using Windows.Devices.Bluetooth;
@@ -13,13 +14,28 @@ namespace WinRT
     /// watchers and the remote devices in range. A peer standing in for the phones feeds it:
     /// advertisements through <see cref="ReceiveAdvertisement"/>, devices through
     /// <see cref="AddDevice"/>, and GATT values through <see cref="RemoteDevice.Notify"/>; what
-    /// the PC writes leaves through <see cref="RemoteDevice.Write"/>.
+    /// the PC writes leaves through <see cref="RemoteDevice.Write"/>. The phone stand-in in another
+    /// process reaches the stack through a loopback socket (see <see cref="ListenForPeers"/>).
     /// </summary>
     public static class BluetoothLEStack
     {
+        /// <summary>
+        /// The environment variable holding the port on 127.0.0.1 where the stack waits for phones.
+        /// </summary>
+        private const string PeerPortVariable = "WINRT_PEER_PORT";
+
         private static readonly object StackLock = new object();
         private static readonly List<BluetoothLEAdvertisementWatcher> StartedWatchers = new List<BluetoothLEAdvertisementWatcher>();
         private static readonly List<RemoteDevice> KnownDevices = new List<RemoteDevice>();
+
+        static BluetoothLEStack()
+        {
+            string port = Environment.GetEnvironmentVariable(PeerPortVariable);
+            if (!string.IsNullOrEmpty(port))
+            {
+                ListenForPeers(int.Parse(port));
+            }
+        }
 
         internal static BluetoothAdapter Adapter { get; } = new BluetoothAdapter();
 
@@ -51,6 +67,16 @@ namespace WinRT
             }
 
             watchers.ForEach(watcher => watcher.Deliver(args));
+        }
+
+        /// <summary>
+        /// Lets phone stand-ins connect on 127.0.0.1 at the port (0: any free port); returns the
+        /// port. Each connected phone feeds advertisements, declares its device and exchanges GATT
+        /// values as described at PeerLink.
+        /// </summary>
+        public static int ListenForPeers(int port)
+        {
+            return PeerLink.Listen(port);
         }
 
         /// <summary>
@@ -92,7 +118,8 @@ namespace WinRT
         }
 
         /// <summary>
-        /// The radio went off: every started watcher stops with RadioNotAvailable.
+        /// The radio went off: every started watcher stops with RadioNotAvailable and every link
+        /// goes down.
         /// </summary>
         internal static void AbortWatchers()
         {
@@ -103,6 +130,7 @@ namespace WinRT
             }
 
             watchers.ForEach(watcher => watcher.Abort(BluetoothError.RadioNotAvailable));
+            Devices.ToList().ForEach(device => device.ConnectionStatus = BluetoothConnectionStatus.Disconnected);
         }
     }
 }

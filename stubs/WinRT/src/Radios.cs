@@ -17,7 +17,7 @@ namespace Windows.Devices.Radios
 
     /// <summary>
     /// The adapter's radio; it starts switched on. Switching it off aborts the running
-    /// advertisement watchers, as the real stack does.
+    /// advertisement watchers and takes the links down, as the real stack does.
     /// </summary>
     public sealed class Radio
     {

@@ -86,6 +86,11 @@ namespace WinRT
         internal event Action<Guid, byte[]> ValueNotified;
 
         /// <summary>
+        /// The PC wrote a characteristic's client configuration descriptor.
+        /// </summary>
+        internal event Action<Guid, GattClientCharacteristicConfigurationDescriptorValue> SubscriptionChanged;
+
+        /// <summary>
         /// Six address bytes, most significant first, lowercase hex joined by colons.
         /// </summary>
         internal string AddressText => string.Join(":", BitConverter.GetBytes(BluetoothAddress).Take(6).Reverse().Select(b => b.ToString("x2")));
@@ -126,6 +131,8 @@ namespace WinRT
             {
                 subscriptions[uuid] = value;
             }
+
+            SubscriptionChanged?.Invoke(uuid, value);
         }
 
         /// <summary>
