@@ -1,3 +1,4 @@
+// Part of the stand-in for the smartphone (see Program.cs).
 using System;
 using System.Collections.Generic;
 using System.Linq;
