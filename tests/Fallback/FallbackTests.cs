@@ -28,6 +28,7 @@ namespace Tests.Fallback
     public class FallbackTests
     {
         private const string Upn = "carol@test.example";
+        private const string SecondUpn = "dave@test.example";
         private static readonly byte[] Auth = { 1, 2, 3, 4 };
 
         [Fact]
@@ -61,10 +62,30 @@ namespace Tests.Fallback
             finally
             {
                 server.Stop();
-                var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
-                store.Open(OpenFlags.ReadWrite);
-                store.RemoveRange(new X509Certificate2Collection(FallbackCertificates()));
-                store.Close();
+                RemoveFallbackCertificates(Upn);
+            }
+        }
+
+        [Fact]
+        public async Task EnrolsASecondUserInTheSameProcess()
+        {
+            Server server = StartServer();
+            var registry = new MemoryRegistry { ["InitFallback"] = "1", ["AmaServerUri"] = server.BaseUri };
+            TpmAccess.SetRegistryService(registry);
+            var fallback = new TpmFallback();
+            fallback.SetRegistryService(registry);
+            fallback.SetLogonHelper(new RecordingLogon());
+            try
+            {
+                await fallback.InitFallbackForUserAsync(Upn);
+                await fallback.InitFallbackForUserAsync(SecondUpn);
+                Assert.NotEmpty(FallbackCertificates(Upn));
+                Assert.NotEmpty(FallbackCertificates(SecondUpn));
+            }
+            finally
+            {
+                server.Stop();
+                RemoveFallbackCertificates(Upn, SecondUpn);
             }
         }
 
@@ -151,13 +172,21 @@ namespace Tests.Fallback
             return server;
         }
 
-        private static X509Certificate2[] FallbackCertificates()
+        private static X509Certificate2[] FallbackCertificates(string upn = Upn)
         {
             var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
             store.Open(OpenFlags.ReadOnly);
-            var found = store.Certificates.Find(X509FindType.FindBySubjectName, Upn, false).Cast<X509Certificate2>().ToArray();
+            var found = store.Certificates.Find(X509FindType.FindBySubjectName, upn, false).Cast<X509Certificate2>().ToArray();
             store.Close();
             return found;
+        }
+
+        private static void RemoveFallbackCertificates(params string[] upns)
+        {
+            var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
+            store.Open(OpenFlags.ReadWrite);
+            store.RemoveRange(new X509Certificate2Collection(upns.SelectMany(FallbackCertificates).ToArray()));
+            store.Close();
         }
 
         private static byte[] SystemTimeBytes(DateTime time)

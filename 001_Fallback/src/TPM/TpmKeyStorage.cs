@@ -20,11 +20,9 @@ namespace Fallback.TPM
 
         public RSACryptoServiceProvider CreateNewKeyPair(string upn, byte[] keyProtectionOtp)
         {
-            // The primary key is created once per instance and reused for later signing keys.
-            if (keyHandle == null)
-            {
-                keyHandle = TpmAccess.CreateEccPrimaryKey();
-            }
+            // The primary key is created for each key pair: a handle belongs to the TPM connection
+            // that TpmAccess.Initialize opened for this run.
+            keyHandle = TpmAccess.CreateEccPrimaryKey();
 
 
             signingKeyHandle = TpmAccess.CreateSigningKey(keyHandle, upn, keyProtectionOtp, out TpmPublic tpmPublicKey);
