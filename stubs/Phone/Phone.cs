@@ -32,6 +32,8 @@ namespace Phone
         {
             this.upn = upn;
             this.link = link;
+            // A phone keeps one key for each PC it is paired with, told apart here by the link.
+            KeyId = $"phone {upn} over {link.GetType().Name}";
             Card = new Card(upn);
             link.DataDelegate = OnData;
             observer.MessageReceived += (sender, args) =>
@@ -44,10 +46,15 @@ namespace Phone
                     }
                 }
             };
-            client = new AmapClient("phone " + upn, new MessageReceiver(), this) { MessageReceivedDelegate = OnMessage };
+            client = new AmapClient(KeyId, new MessageReceiver(), this) { MessageReceivedDelegate = OnMessage };
         }
 
         public Card Card { get; }
+
+        /// <summary>
+        /// The id of the phone's key for the PC behind its link.
+        /// </summary>
+        public string KeyId { get; }
 
         /// <summary>
         /// Raised for every message the phone receives, after it was answered.
@@ -159,7 +166,7 @@ namespace Phone
             switch (message)
             {
                 case KeyExchangeRequest request:
-                    IKeyStore keys = KeyStore.GetKeyStore("phone " + upn);
+                    IKeyStore keys = KeyStore.GetKeyStore(KeyId);
                     string publicKey = keys.GetDHPublicUncompressedAsBase64();
                     keys.CalculateAndStoreSharedSecret(request.PubKey);
                     Console.WriteLine("Security code: " + request.PubKey.Substring(request.PubKey.Length - 8));

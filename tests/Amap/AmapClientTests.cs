@@ -14,7 +14,7 @@ namespace Tests.Amap
     /// Two AmapClients joined by an in-memory link: the "pc" side asks, the "phone" side answers
     /// every CertificateRequest with a certificate of CertificateLength bytes.
     /// </summary>
-    public class AmapClientTests
+    public class AmapClientTests : IDisposable
     {
         private const int CertificateLength = 300;
 
@@ -24,10 +24,12 @@ namespace Tests.Amap
         private readonly AmapClient phone;
         private readonly string pcId = "pc-" + Guid.NewGuid();
         private readonly string phoneId = "phone-" + Guid.NewGuid();
+        private readonly string otherId = "other-" + Guid.NewGuid();
 
         public AmapClientTests()
         {
-            KeyStore.IxnolioRegistrySubKey = @"SOFTWARE\AmapTests";
+            // The same key as ServiceFixture's: the value is static and test classes run in parallel.
+            KeyStore.IxnolioRegistrySubKey = @"SOFTWARE\AirID VIRTUAL";
             (pcTransport, phoneTransport) = MemoryTransport.CreatePair();
             pc = new AmapClient(pcId, new MessageReceiver(), pcTransport);
             phone = new AmapClient(phoneId, new MessageReceiver(), phoneTransport);
@@ -41,6 +43,14 @@ namespace Tests.Amap
                 }
             };
             ExchangeKeys();
+        }
+
+        public void Dispose()
+        {
+            foreach (string id in new[] { pcId, phoneId, otherId })
+            {
+                KeyStore.GetKeyStore(id).RemoveKey();
+            }
         }
 
         private void ExchangeKeys()
@@ -77,7 +87,7 @@ namespace Tests.Amap
             await RequestCertificateAsync();
             Assert.DoesNotContain("serial", System.Text.Encoding.UTF8.GetString(seen));
 
-            IKeyStore other = KeyStore.GetKeyStore("other-" + Guid.NewGuid());
+            IKeyStore other = KeyStore.GetKeyStore(otherId);
             other.CalculateAndStoreSharedSecret(KeyStore.GetKeyStore(pcId).GetDHPublicUncompressedAsBase64());
             Assert.ThrowsAny<System.Security.Cryptography.CryptographicException>(
                 () => other.Decrypt(KeyStore.GetKeyStore(phoneId).Encrypt(new byte[] { 1, 2, 3 })));

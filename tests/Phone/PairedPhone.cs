@@ -61,6 +61,8 @@ namespace Tests.Phone
             Phone.RunAsync("disconnect").Wait();
             LogCapture.WaitForAsync("Disposing finished", logged).Wait();
             link.Dispose();
+            KeyStore.GetKeyStore("1234567890abcd").RemoveKey();
+            KeyStore.GetKeyStore(Phone.KeyId).RemoveKey();
         }
     }
 }
