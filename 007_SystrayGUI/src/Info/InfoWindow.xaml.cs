@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Windows;
 using System.Windows.Navigation;
+using SystrayGUI.Properties;
 
 namespace SystrayGUI.Info {
     /// <summary>
@@ -14,7 +15,7 @@ namespace SystrayGUI.Info {
             Title = Branding.ProductName;
             companyLogo.Visibility = Branding.ImpressumLogoVisibility;
             txtProduct.Text = Branding.ProductName;
-            txtVersion.Text = "Version " + typeof(InfoWindow).Assembly.GetName().Version;
+            txtVersion.Text = string.Format(DialogResource.Version, typeof(InfoWindow).Assembly.GetName().Version);
             txtCompany.Text = Branding.Company;
             txtProductUrl.Text = Branding.ProductURL;
             lnkProduct.NavigateUri = new Uri(Branding.ProductURL);

@@ -6,6 +6,7 @@ using System.Linq;
 using System.Windows;
 using Microsoft.Win32;
 using NLog;
+using SystrayGUI.Properties;
 
 namespace SystrayGUI.Logsender {
     /// <summary>
@@ -26,25 +27,25 @@ namespace SystrayGUI.Logsender {
             Style = Branding.WindowStyle;
             logFiles = Directory.Exists(LogFolder) ? Directory.GetFiles(LogFolder, "*.log") : new string[0];
             lstFiles.ItemsSource = logFiles.Select(Path.GetFileName);
-            txtMessage.Text = logFiles.Length + " log files in " + LogFolder + ". Save them as a ZIP file and send it to "
-                + Branding.Company + ".";
+            txtMessage.Text = string.Format(DialogResource.LogFilesMessage, logFiles.Length, LogFolder, Branding.Company);
             btnSave.IsEnabled = logFiles.Length > 0;
         }
 
         /// <summary>
-        /// The files are read with shared access, since the service keeps writing them.
+        /// The files are read with shared access, since the service keeps writing them. A file the
+        /// user has confirmed to overwrite is replaced.
         /// </summary>
         private void BtnSave_Click(object sender, RoutedEventArgs e) {
             var saveDialog = new SaveFileDialog {
-                Filter = "ZIP files (*.zip)|*.zip",
-                FileName = Branding.ProductName + " logs " + DateTime.Now.ToString("yyyy-MM-dd") + ".zip"
+                Filter = DialogResource.ZipFilter,
+                FileName = string.Format(DialogResource.LogsFileName, Branding.ProductName, DateTime.Now)
             };
             if (saveDialog.ShowDialog(this) != true) {
                 return;
             }
 
             try {
-                using (var zip = ZipFile.Open(saveDialog.FileName, ZipArchiveMode.Create)) {
+                using (var zip = new ZipArchive(File.Create(saveDialog.FileName), ZipArchiveMode.Create)) {
                     foreach (var file in logFiles) {
                         using (var source = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete))
                         using (var entry = zip.CreateEntry(Path.GetFileName(file)).Open()) {
@@ -54,7 +55,7 @@ namespace SystrayGUI.Logsender {
                 }
             } catch (Exception ex) {
                 Log.Error(ex, "Could not save the log files");
-                MessageBoxEx.Show(this, ex.Message, Properties.DialogResource.Error);
+                MessageBoxEx.Show(this, ex.Message, DialogResource.Error);
                 return;
             }
 
