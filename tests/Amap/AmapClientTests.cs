@@ -129,6 +129,24 @@ namespace Tests.Amap
         }
 
         [Fact]
+        public async Task KeyExchangeResponseReachesItsRequest()
+        {
+            phone.MessageReceivedDelegate = async message =>
+            {
+                if (message is KeyExchangeRequest request)
+                {
+                    await phone.SendAsync(new KeyExchangeResponse { SequenceId = request.SequenceId, PubKey = "phone" },
+                        CancellationToken.None);
+                }
+            };
+
+            var response = await pc.SendWaitingForResponseAsync(new KeyExchangeRequest { PubKey = "pc" },
+                new CancellationTokenSource(10000).Token);
+
+            Assert.Equal("phone", Assert.IsType<KeyExchangeResponse>(response).PubKey);
+        }
+
+        [Fact]
         public async Task RemovedKeyRequiresNewExchange()
         {
             IKeyStore keys = KeyStore.GetKeyStore(pcId);

@@ -17,7 +17,8 @@ namespace AMAP.Messages
 
         public override void FromRawMessage(AMAP.Transport.RawMessage rawMessage)
         {
-            // The sequence id is not taken from the header, so the one from the constructor stays.
+            // The reply keeps the incoming sequence id so it matches its request.
+            SequenceId = rawMessage.Header.SequenceId;
             PubKey = Options.Encoding().GetString(rawMessage.Payload);
         }
 
