@@ -100,8 +100,16 @@ namespace AMAP
             // finds its waiter.
             RememberMessageWaitingForResponse(message, tcs);
 
-            // actually send
-            await SendAsync(message, cancellationToken);
+            // actually send; a failed or cancelled send drops the waiter again
+            try
+            {
+                await SendAsync(message, cancellationToken);
+            }
+            catch
+            {
+                messageCompletionSources.Remove(message.SequenceId);
+                throw;
+            }
 
             // On cancellation the waiter is dropped so the sequence id can be reused.
             using (cancellationToken.Register(() =>

@@ -147,6 +147,23 @@ namespace Tests.Amap
         }
 
         [Fact]
+        public async Task MessageAfterFailedSendReachesTheDelegate()
+        {
+            var request = new CertificateRequest { SerialNo = "serial" };
+            pcTransport.Drop = (n, data) => throw new System.IO.IOException("link down");
+            await Assert.ThrowsAsync<System.IO.IOException>(() => pc.SendWaitingForResponseAsync(request, CancellationToken.None));
+            pcTransport.Drop = (n, data) => false;
+            var received = new TaskCompletionSource<AmaMessage>();
+            pc.MessageReceivedDelegate = message => received.TrySetResult(message);
+
+            // The phone's next message happens to carry the failed request's sequence id.
+            await phone.SendAsync(new CertificateResponse { SequenceId = request.SequenceId, Certificate = new byte[] { 1 } },
+                CancellationToken.None);
+
+            Assert.Same(received.Task, await Task.WhenAny(received.Task, Task.Delay(10000)));
+        }
+
+        [Fact]
         public async Task RemovedKeyRequiresNewExchange()
         {
             IKeyStore keys = KeyStore.GetKeyStore(pcId);
