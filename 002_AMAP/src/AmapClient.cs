@@ -107,7 +107,10 @@ namespace AMAP
             }
             catch
             {
-                messageCompletionSources.Remove(message.SequenceId);
+                lock (messageCompletionSources)
+                {
+                    messageCompletionSources.Remove(message.SequenceId);
+                }
                 throw;
             }
 
@@ -116,7 +119,10 @@ namespace AMAP
             {
                 tcs.TrySetCanceled();
                 Log.Debug($"Sending message {message.SequenceId} was cancelled before it got an answer.");
-                messageCompletionSources.Remove(message.SequenceId);
+                lock (messageCompletionSources)
+                {
+                    messageCompletionSources.Remove(message.SequenceId);
+                }
             }))
             {
                 return await tcs.Task;
@@ -130,13 +136,16 @@ namespace AMAP
         private void RememberMessageWaitingForResponse(AmaMessage message,
             TaskCompletionSource<AmaMessage> tcs)
         {
-            if (messageCompletionSources.ContainsKey(message.SequenceId))
+            lock (messageCompletionSources)
             {
-                Log.Trace(
-                    $"Found old message with the same ID {message.SequenceId} waiting for an response => remove it.");
-                messageCompletionSources.Remove(message.SequenceId);
+                if (messageCompletionSources.ContainsKey(message.SequenceId))
+                {
+                    Log.Trace(
+                        $"Found old message with the same ID {message.SequenceId} waiting for an response => remove it.");
+                    messageCompletionSources.Remove(message.SequenceId);
+                }
+                messageCompletionSources.Add(message.SequenceId, tcs);
             }
-            messageCompletionSources.Add(message.SequenceId, tcs);
         }
 
 
@@ -254,8 +263,11 @@ namespace AMAP
             {
                 // A message matching a waiting request goes only to that request, never to
                 // MessageReceivedDelegate.
-                TaskCompletionSource<AmaMessage> tcs =
-                    messageCompletionSources.GetAndRemove(rawMessage.Header.SequenceId);
+                TaskCompletionSource<AmaMessage> tcs;
+                lock (messageCompletionSources)
+                {
+                    tcs = messageCompletionSources.GetAndRemove(rawMessage.Header.SequenceId);
+                }
                 if (tcs != null)
                 {
                     Log.Trace(

@@ -48,8 +48,11 @@ namespace AMAP.Sender
             }
 
             // The last send per sequence id replaces any cached packets with that id.
-            messageCache.Remove(message.Header.SequenceId);
-            messageCache.Add(message.Header.SequenceId, packets);
+            lock (messageCache)
+            {
+                messageCache.Remove(message.Header.SequenceId);
+                messageCache.Add(message.Header.SequenceId, packets);
+            }
             return packets;
         }
 
@@ -58,9 +61,12 @@ namespace AMAP.Sender
         /// </summary>
         public IList<Packet> GetPacketsForRetry(byte sequenceId, int packetNo)
         {
-            if (messageCache.TryGetValue(sequenceId, out var packetsOfMessage))
+            lock (messageCache)
             {
-                return new List<Packet>(packetsOfMessage.Where(p => p.PacketNo >= packetNo).OrderBy(p => p.PacketNo));
+                if (messageCache.TryGetValue(sequenceId, out var packetsOfMessage))
+                {
+                    return new List<Packet>(packetsOfMessage.Where(p => p.PacketNo >= packetNo).OrderBy(p => p.PacketNo));
+                }
             }
 
             return new List<Packet>();
@@ -68,7 +74,10 @@ namespace AMAP.Sender
 
         public void RemoveMessageFromCache(byte sequenceId)
         {
-            messageCache.Remove(sequenceId);
+            lock (messageCache)
+            {
+                messageCache.Remove(sequenceId);
+            }
         }
 
         private Packet GetFirstPacket(RawMessage message, byte[] payload)
