@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using IXNOLIO.AMA.Transport.Connection;
 using NLog;
@@ -20,13 +21,14 @@ namespace IXNOLIO.AMA.Transport.Cache
         public AmaSessionCache()
         {
             cache = new Dictionary<string, AmaCacheItem>();
-            // Timer callbacks run on thread-pool threads while callers use the dictionary
-            // unsynchronized.
+            // Timer callbacks run on thread-pool threads, so every method that uses the dictionary
+            // is synchronized.
             var timer = new Timer(1000);
             timer.Elapsed += OnTimerElapsed;
             timer.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddSession(IConnection device)
         {
             // Checking also refreshes an existing entry, so a duplicate add just extends its
@@ -41,13 +43,14 @@ namespace IXNOLIO.AMA.Transport.Cache
             cache.Add(device.DeviceId, cacheItem);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public IEnumerable<IConnection> GetAllSessions()
         {
-            // Lazy projection over the live dictionary; enumerating it after the cache changes
-            // throws.
-            return cache.Values.Select(cacheItem => cacheItem.Device);
+            // A copy, so that enumerating it after the cache changes does not throw.
+            return cache.Values.Select(cacheItem => cacheItem.Device).ToList();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public IConnection Get(string deviceId)
         {
             // Reading through IsDeviceInCache refreshes the entry, so every successful Get extends
@@ -55,6 +58,7 @@ namespace IXNOLIO.AMA.Transport.Cache
             return !IsDeviceInCache(deviceId) ? null : cache[deviceId].Device;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsDeviceInCache(string deviceId)
         {
             if (!cache.ContainsKey(deviceId))
@@ -77,11 +81,13 @@ namespace IXNOLIO.AMA.Transport.Cache
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Remove(string deviceId)
         {
             cache.Remove(deviceId);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Clear()
         {
             // Disconnects are started but not awaited, so the cache is emptied before they finish.
@@ -93,6 +99,7 @@ namespace IXNOLIO.AMA.Transport.Cache
             cache.Clear();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void CheckExpiration()
         {
             var itemsToRemove = new List<string>();

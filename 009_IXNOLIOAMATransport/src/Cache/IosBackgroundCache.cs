@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Timers;
 using NLog;
 
@@ -8,7 +9,7 @@ namespace IXNOLIO.AMA.Transport.Cache
 {
     /// <summary>
     /// Remembers recently seen Bluetooth addresses for ten seconds after their last lookup, purged
-    /// by a one-second timer.
+    /// by a one-second timer; the methods that use the dictionary are synchronized with it.
     /// </summary>
     public class IosBackgroundCache
     {
@@ -24,6 +25,7 @@ namespace IXNOLIO.AMA.Transport.Cache
             timer.Start();
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void AddAddress(ulong bluetoothAddress)
         {
             // An address already present is only refreshed, never added twice.
@@ -36,6 +38,7 @@ namespace IXNOLIO.AMA.Transport.Cache
             cache.Add(bluetoothAddress, cacheItem);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public bool IsAddressInCache(ulong address)
         {
             if (!cache.ContainsKey(address))
@@ -59,11 +62,13 @@ namespace IXNOLIO.AMA.Transport.Cache
             return true;
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         public void Remove(ulong address)
         {
             cache.Remove(address);
         }
 
+        [MethodImpl(MethodImplOptions.Synchronized)]
         private void CheckExpiration()
         {
             var itemsToRemove = new List<ulong>();
