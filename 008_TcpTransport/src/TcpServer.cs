@@ -22,7 +22,7 @@ namespace TcpTransport
         public async void Start()
         {
             Log.Debug("Starting...");
-            // Stop makes a waiting accept throw; that ends the server rather than the process.
+            // Stop makes a waiting accept or receive throw; that ends the server, not the process.
             try
             {
             await Task.Run(() =>
@@ -53,7 +53,7 @@ namespace TcpTransport
 
                         OnDataReceived.Invoke(this, new TcpEventArgs(data));
                     }
-                    catch (SocketException e)
+                    catch (Exception e) when (!stopped)
                     {
                         Log.Error(e, $"Restarting because of {e.GetType()}");
                         client.Close();
@@ -78,6 +78,7 @@ namespace TcpTransport
             Log.Debug("Stopping...");
             stopped = true;
             listener?.Stop();
+            client?.Close();
         }
 
         public void Send(byte[] rawData)

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using IXNOLIO.AMA.Transport;
 using IXNOLIO.AMA.Transport.Connection;
+using Tests.Service;
 using Xunit;
 
 namespace Tests.Tcp
@@ -16,6 +17,11 @@ namespace Tests.Tcp
     [Collection("Service")]
     public class TcpTransportTests
     {
+        public TcpTransportTests(ServiceFixture fixture)
+        {
+            Assert.NotNull(fixture.Service);
+        }
+
         internal static TcpClient Connect()
         {
             for (int attempt = 0; ; attempt++)
@@ -55,6 +61,24 @@ namespace Tests.Tcp
                 stream.Write(new byte[] { 2, 0, 0 }, 0, 3);
                 Assert.Equal(new byte[] { 2, 0, 0 }, await received.Task.TimeoutAfterSeconds(5));
                 connection.Dispose();
+            }
+            detector.PairingRequested = servicePairing;
+        }
+
+        [Fact]
+        public async Task StopEndsTheConnectionOfAnIdleClient()
+        {
+            ITargetDetector detector = TransportFactory.GetInstance().GetTargetDetector();
+            var servicePairing = detector.PairingRequested;
+            var paired = new TaskCompletionSource<IConnection>();
+            detector.PairingRequested = connection => { paired.TrySetResult(connection); return Task.CompletedTask; };
+            using (var client = Connect())
+            {
+                client.GetStream().Write(Encoding.ASCII.GetBytes("pairme"), 0, 6);
+                (await paired.Task.TimeoutAfterSeconds(5)).Dispose();
+
+                detector.Restart();
+                Assert.Equal(0, await client.GetStream().ReadAsync(new byte[1], 0, 1).TimeoutAfterSeconds(5));
             }
             detector.PairingRequested = servicePairing;
         }
