@@ -2,6 +2,7 @@ using NLog;
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using AmaUtils;
 using TcpTransport.Connection;
@@ -53,7 +54,8 @@ namespace TcpTransport
 
                         OnDataReceived.Invoke(this, new TcpEventArgs(data));
                     }
-                    catch (Exception e) when (!stopped)
+                    // A thread abort (the runtime ending the process) ends the worker as well.
+                    catch (Exception e) when (!stopped && !(e is ThreadAbortException))
                     {
                         Log.Error(e, $"Restarting because of {e.GetType()}");
                         client.Close();
