@@ -2,6 +2,7 @@ using NLog;
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Threading;
 using System.Threading.Tasks;
 using AmaUtils;
 using TcpTransport.Connection;
@@ -22,7 +23,7 @@ namespace TcpTransport
         public async void Start()
         {
             Log.Debug("Starting...");
-            // Stop makes a waiting accept throw; that ends the server rather than the process.
+            // Stop makes a waiting accept or receive throw; that ends the server, not the process.
             try
             {
             await Task.Run(() =>
@@ -53,7 +54,8 @@ namespace TcpTransport
 
                         OnDataReceived.Invoke(this, new TcpEventArgs(data));
                     }
-                    catch (SocketException e)
+                    // A thread abort (the runtime ending the process) ends the worker as well.
+                    catch (Exception e) when (!stopped && !(e is ThreadAbortException))
                     {
                         Log.Error(e, $"Restarting because of {e.GetType()}");
                         client.Close();
@@ -78,6 +80,7 @@ namespace TcpTransport
             Log.Debug("Stopping...");
             stopped = true;
             listener?.Stop();
+            client?.Close();
         }
 
         public void Send(byte[] rawData)
