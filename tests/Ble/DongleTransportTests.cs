@@ -2,12 +2,15 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
 using AmaUtils;
 using AmaUtils.BLE;
 using IXNOLIO.AMA.DongleTransport.Advertisements;
 using IXNOLIO.AMA.DongleTransport.ComPort;
+using IXNOLIO.AMA.DongleTransport.Connection;
+using IXNOLIO.AMA.DongleTransport.GATT;
 using IXNOLIO.AMA.DongleTransport.HCI;
 using IXNOLIO.AMA.DongleTransport.HCI.Command;
 using IXNOLIO.AMA.DongleTransport.HCI.Event;
@@ -44,7 +47,7 @@ namespace Tests.Ble
         [InlineData(3, 0, "0105" + Address + "01" + "2800" + "6400" + "0000" + "00", "ConnectionEvent 1 " + Address + " interval 40 timeout 100")]
         [InlineData(3, 4, "011308", "DisconnectedEvent 1 reason 0813")]
         [InlineData(4, 5, "01" + "1000" + "01" + "03" + "AABBCC", "AttributeValue 1 0010 Notify 3 AABBCC")]
-        [InlineData(4, 5, "01" + "1000" + "03" + "00AA", "AttributeValue 1 0010 ReadByType 0 00AA")]
+        [InlineData(4, 5, "01" + "1000" + "03" + "02" + "00AA", "AttributeValue 1 0010 ReadByType 2 00AA")]
         [InlineData(4, 1, "01" + "0104", "ProcedureCompleted 1 0401 False")]
         [InlineData(4, 4, "01" + "1100" + "10" + "F55056B195C129A45A40107A778EECC1", "InformationFound 1 0011 F55056B195C129A45A40107A778EECC1")]
         [InlineData(0, 0, "", "SystemBootEvent")]
@@ -73,10 +76,12 @@ namespace Tests.Ble
             var events = new List<IHciEvent>();
             listener.HciEventReceived += (sender, args) => events.Add(args.HciEvent);
 
-            // Junk, a complete response, then an event whose payload ends in the second chunk.
+            // Junk, a complete response, then an event whose payload ends in the second chunk; a
+            // listener for another port starts in between.
             var feeding = Task.Run(() =>
             {
                 listener.RxDataReceived(("55" + "00030300010000" + "8003040101").ToByteArray());
+                new ComDataListener(new ComInterface());
                 listener.RxDataReceived("0000".ToByteArray());
             });
 
@@ -123,7 +128,7 @@ namespace Tests.Ble
                     (3, 4, "011308".ToByteArray()),
                     (3, 0, ("0105" + Address + "01" + "2800" + "6400" + "0000" + "00").ToByteArray()),
                     (4, 5, ("01100002" + "02" + "A1A2").ToByteArray()),
-                    (4, 5, ("011000" + "03" + "1200").ToByteArray()),
+                    (4, 5, ("011000" + "03" + "02" + "1200").ToByteArray()),
                     (4, 1, "010000".ToByteArray()),
                 })
                 {
@@ -146,6 +151,119 @@ namespace Tests.Ble
                 dispatcher.AttributeValueReceived -= onAttribute;
                 dispatcher.ProcedureCompletedReceived -= onCompleted;
             }
+        }
+
+        [Fact]
+        public async Task ConnectionWithoutPortDisposesAndConnectsAgain()
+        {
+            // No port was started, so the disconnect command cannot be sent.
+            var connection = new HciConnection();
+            connection.Dispose();
+
+            var connecting = connection.ConnectAsync();
+            Assert.Same(connecting, await Task.WhenAny(connecting, Task.Delay(5000)));
+
+            // Disposed, it no longer takes connection events; handlers run in the order they were added.
+            var seen = new TaskCompletionSource<bool>();
+            EventDelegates.ConnectionDelegate onConnection = e => seen.TrySetResult(true);
+            EventDispatcher.GetInstance().ConnectionEventReceived += onConnection;
+            EventDispatcher.GetInstance().OnHciEventReceived(this, Event("0300" + "0105" + Address + "01" + "2800" + "6400" + "0000" + "00"));
+            await seen.Task.TimeoutAfter(5000);
+            EventDispatcher.GetInstance().ConnectionEventReceived -= onConnection;
+            Assert.False(connection.ConnectionTaskCompletionSource.Task.IsCompleted);
+        }
+
+        [Fact]
+        public async Task FailedHandleLookupDoesNotReuseTheHandleFoundBefore()
+        {
+            // The receive characteristic is found at 0x0011, the send characteristic is not found.
+            var dongle = new ScriptedDongle(new[] { "0405" + "01" + "1100" + "03" + "03" + "0A1200", "0401" + "01" + "0000" }, new[] { "0401" + "01" + "0A04" });
+            UseDongle(dongle);
+            try
+            {
+                var service = new HciBleService(1);
+                await service.GetReceiveCharacteristicAsync();
+                (await service.GetSendCharacteristicAsync()).WriteData(new byte[] { 0xAA });
+            }
+            finally
+            {
+                UseDongle(null);
+            }
+
+            // The two lookups and nothing written to the receive characteristic's handle.
+            Assert.Equal(new[] { "00160402", "00160402" }, dongle.Sent.Select(packet => packet.Substring(0, 8)));
+        }
+
+        [Fact]
+        public async Task UpdatedConnectionDeliversEachIndicationOnce()
+        {
+            // Each lookup finds the receive characteristic at 0x0011, each descriptor write succeeds.
+            string[] found = { "0405" + "00" + "1100" + "03" + "03" + "0A1200", "0401" + "00" + "0000" }, written = { "0401" + "00" + "0000" };
+            var connection = new HciConnection();
+            var received = new ConcurrentQueue<string>();
+            connection.DataDelegate = data => received.Enqueue(data.ToHex());
+            var update = new HciConnection();
+            UseDongle(new ScriptedDongle(found, written, found, written));
+            try
+            {
+                await connection.UpdateBleObjects(update);
+                await connection.UpdateBleObjects(update);
+            }
+            finally
+            {
+                UseDongle(null);
+            }
+
+            EventDispatcher.GetInstance().OnHciEventReceived(this, Event("0405" + "00" + "1100" + "02" + "02" + "A1A2"));
+            EventDispatcher.GetInstance().OnHciEventReceived(this, Event("0405" + "00" + "1100" + "02" + "02" + "B1B2"));
+            for (int i = 0; i < 50 && !received.Contains("B1B2"); i++)
+            {
+                await Task.Delay(100);
+            }
+
+            Assert.Equal(new[] { "A1A2", "B1B2" }, received.Take(2));
+        }
+
+        /// <summary>
+        /// The dongle these tests talk to: it records each packet sent to it and answers the n-th
+        /// with the n-th list of event frames (class, method, payload), through the dispatcher.
+        /// </summary>
+        private class ScriptedDongle : ComInterface
+        {
+            private readonly Queue<string[]> answers;
+
+            public ScriptedDongle(params string[][] answers)
+            {
+                this.answers = new Queue<string[]>(answers);
+            }
+
+            public List<string> Sent { get; } = new List<string>();
+
+            public override bool Send(byte[] data)
+            {
+                Sent.Add(data.ToHex());
+                foreach (var frame in answers.Count > 0 ? answers.Dequeue() : new string[0])
+                {
+                    EventDispatcher.GetInstance().OnHciEventReceived(this, Event(frame));
+                }
+
+                return true;
+            }
+        }
+
+        private static HciEventArgs Event(string frame)
+        {
+            var bytes = frame.ToByteArray();
+            return new HciEventArgs { HciEvent = EventCreator.CreateEvent(bytes[0], bytes[1], bytes.Skip(2).ToArray()) };
+        }
+
+        /// <summary>
+        /// Puts a port in place of the one ComDataService opens; null puts back the state of a port
+        /// never started.
+        /// </summary>
+        private static void UseDongle(ComInterface port)
+        {
+            typeof(ComDataService).GetField("portInterface", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, port);
         }
 
         /// <summary>

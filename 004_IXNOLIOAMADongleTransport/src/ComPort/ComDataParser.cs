@@ -21,12 +21,12 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
         internal const byte PACKET_TYPE_RESPONSE = 0x00;
 
         /// <summary>
-        /// Static, as is the mutex: all parser instances share one state, and creating a parser
-        /// resets it.
+        /// Per parser, as is the mutex: the state belongs to this parser's queue, so creating
+        /// another parser leaves it alone.
         /// </summary>
-        private static ParserStateEnum parserState;
+        private ParserStateEnum parserState;
 
-        private static Mutex bufferMutex;
+        private readonly Mutex bufferMutex;
 
         private readonly Queue dataQueue;
 

@@ -120,24 +120,33 @@ namespace IXNOLIO.AMA.DongleTransport.Connection
                 // Completed by HandleConnectionEvent once a DisconnectedEvent with this connection
                 // handle arrives; after 2000 ms a TimeoutException is thrown.
                 var result = await DisconnectionTaskCompletionSource.Task.TimeoutAfter(2000);
-                disconnecting = false;
                 return result;
             }
             catch (TimeoutException)
             {
                 Log.Trace("StopNotify timed out. Seems the connection is lost anayway...");
-                disconnecting = false;
                 return false;
+            }
+            finally
+            {
+                disconnecting = false;
             }
         }
 
         /// <summary>
         /// async void: callers cannot await the disconnect, and the unsubscribes run only after it
-        /// completes.
+        /// completes; a failed disconnect is logged, so it neither escapes nor skips them.
         /// </summary>
         public async void Dispose()
         {
-            await DisconnectAsync();
+            try
+            {
+                await DisconnectAsync();
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Could not disconnect: " + e.Message);
+            }
 
             EventDispatcher.GetInstance().ConnectionEventReceived -= HandleConnectionEvent;
             EventDispatcher.GetInstance().DisconnectReceived -= HandleConnectionEvent;
@@ -211,8 +220,9 @@ namespace IXNOLIO.AMA.DongleTransport.Connection
             var addListenerSuccess = await receiveChar.StartIndicateAsync();
             if (addListenerSuccess)
             {
-                // Subscribed only when indications were enabled, so the subscription count follows
-                // listenerAdded.
+                // Subscribed only when indications were enabled; removed first, so a handler still
+                // subscribed from an earlier add is not subscribed twice.
+                EventDispatcher.GetInstance().DataReceived -= OnDataReceived;
                 EventDispatcher.GetInstance().DataReceived += OnDataReceived;
                 Log.Info("Successfully added listener to receive characteristic.");
                 listenerAdded = true;

@@ -87,17 +87,18 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
             var stopWatch = new Stopwatch();
             stopWatch.Start();
             
+            actualRequestedHandle = 0;
             AttributeClientTaskCompletionSource = new TaskCompletionSource<bool>();
             ComDataService.SendCommand(new ReadByType() { ConnectionHandle = connectionHandle, UUID = uuid });
                 
             // The handle comes from AttributeValue events that arrive before the
             // procedure-completed event; a completion with Successful false still returns whatever
-            // handle was stored last.
+            // handle this lookup stored.
             await AttributeClientTaskCompletionSource.Task.TimeoutAfter(1000);
 
             stopWatch.Stop();
             Log.Debug($"Reading handle for uuid '{uuid}' took me {stopWatch.ElapsedMilliseconds} ms.");
-            // Can be the handle from an earlier lookup, or 0 if no attribute value arrived.
+            // 0 if no attribute value arrived for this lookup.
             return actualRequestedHandle;
         }
 

@@ -1,8 +1,8 @@
 namespace IXNOLIO.AMA.DongleTransport.HCI.Event
 {
     /// <summary>
-    /// Attribute value from a remote device; PayloadLength is set only for notify and indicate
-    /// types.
+    /// Attribute value from a remote device; PayloadLength is the length byte that comes before
+    /// the payload.
     /// </summary>
     class AttributeValue : HciEvent
     {

@@ -146,13 +146,10 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                 AttributeType = (AttributeType)data[position++]
             };
 
-            // Only these three types carry a length byte before the payload; for others the
-            // payload starts right after the type byte.
-            if (scanResponse.AttributeType == AttributeType.Notify || scanResponse.AttributeType == AttributeType.Indicate || scanResponse.AttributeType == AttributeType.IndicateRspReq)
-            {
-                ushort payloadLength = ByteDataUtils.ReadSinglebyte(data, ref position);
-                scanResponse.PayloadLength = payloadLength;
-            }
+            // Every type carries a length byte before the payload, reads as well as notifications
+            // and indications.
+            ushort payloadLength = ByteDataUtils.ReadSinglebyte(data, ref position);
+            scanResponse.PayloadLength = payloadLength;
             scanResponse.Payload = ExtractValueData(data, position);
 
             return scanResponse;
