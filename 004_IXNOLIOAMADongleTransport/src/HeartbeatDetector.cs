@@ -67,6 +67,8 @@ namespace IXNOLIO.AMA.DongleTransport
             // Scan parameters are sent before Discover so the scan starts in the requested mode.
             ComDataService.SendCommand(new SetScanParameters { Active = scanModeActive });
             ComDataService.SendCommand(new Discover());
+            // Armed now as well, so a device that sends no advertisement at all restarts it too.
+            AdvertisementTimeout.Start();
 
             Log.Info("Heartbeat detection started");
         }

@@ -63,11 +63,12 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
             IsStarted = false;
         }
 
-        public static void SendCommand(IHciCommand command)
+        public static bool SendCommand(IHciCommand command)
         {
             Log.Trace("Sending command...");
-            SendRawData(command.GetEncodedPacket());
+            var sent = SendRawData(command.GetEncodedPacket());
             Log.Trace("Command was sent.");
+            return sent;
         }
 
         public static bool SendPacket(byte[] message, ushort connectionHandleToUse, ushort handleToSendTo)
@@ -89,19 +90,20 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
             
             Buffer.BlockCopy(message, 0, attWriteCommand.Valuebytes, 0, message.Length);
 
-            SendCommand(attWriteCommand);
+            var sent = SendCommand(attWriteCommand);
             Log.Trace("Packet was sent.");
 
-            return true;
+            return sent;
         }
 
-        private static void SendRawData(byte[] data)
+        private static bool SendRawData(byte[] data)
         {
             Log.Trace("Sending rawdata...");
             // Throws NullReferenceException if the port was never started or was disposed;
-            // failures in Send itself are caught there and only logged.
-            portInterface.Send(data);
+            // failures in Send itself are caught there, logged and returned as false.
+            var sent = portInterface.Send(data);
             Log.Trace("Rawdata was sent.");
+            return sent;
         }
         
         private static void PortDisposed()

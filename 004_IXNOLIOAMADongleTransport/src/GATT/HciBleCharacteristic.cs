@@ -42,11 +42,16 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
                 AttributeHandle = (ushort)(handle + 1), /* Offset by one for some reason! BT QualificationKit */
                 Valuebytes = new byte[] { 0x02, 0x00 }
             });
-            // A timeout throws here and skips the unsubscribe below, so ProcedureCompleted stays
-            // attached to the dispatcher.
-            var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
-            EventDispatcher.GetInstance().ProcedureCompletedReceived -= ProcedureCompleted;
-            return result;
+            // A timeout throws here; the unsubscribe below runs all the same.
+            try
+            {
+                var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
+                return result;
+            }
+            finally
+            {
+                EventDispatcher.GetInstance().ProcedureCompletedReceived -= ProcedureCompleted;
+            }
         }
 
         /// <summary>
@@ -72,9 +77,15 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
                 AttributeHandle = (ushort)(handle + 1), /* Offset by one for some reason! BT QualificationKit */
                 Valuebytes = new byte[] { 0x01, 0x00 }
             });
-            var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
-            EventDispatcher.GetInstance().ProcedureCompletedReceived -= ProcedureCompleted;
-            return result;
+            try
+            {
+                var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
+                return result;
+            }
+            finally
+            {
+                EventDispatcher.GetInstance().ProcedureCompletedReceived -= ProcedureCompleted;
+            }
         }
 
         /// <summary>
@@ -100,6 +111,7 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
             catch (TimeoutException)
             {
                 Log.Trace("StopNotify timed out. Seems the connection is lost anayway...");
+                EventDispatcher.GetInstance().ProcedureCompletedReceived -= ProcedureCompleted;
                 return false;
             }
         }

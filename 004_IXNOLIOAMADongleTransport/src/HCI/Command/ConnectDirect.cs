@@ -1,4 +1,5 @@
 using System;
+using AmaUtils;
 
 namespace IXNOLIO.AMA.DongleTransport.HCI.Command
 {
@@ -27,7 +28,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Command
 
         public override string ToString()
         {
-            return $"[BluetoothAddress: {BluetoothAddress}, AddressType: {AddressType}, MinConnectionInterval {MinConnectionInterval * 1.25}ms, MaxConnectionInterval: {MaxConnectionInterval * 1.25}ms, Timeout: {Timeout * 10}ms, SlaveLatency: {SlaveLatency} ]";
+            return $"[BluetoothAddress: {BluetoothAddress?.ToHex()}, AddressType: {AddressType}, MinConnectionInterval {MinConnectionInterval * 1.25}ms, MaxConnectionInterval: {MaxConnectionInterval * 1.25}ms, Timeout: {Timeout * 10}ms, SlaveLatency: {SlaveLatency} ]";
         }
 
         protected override CommandClass GetCommandClassId()
