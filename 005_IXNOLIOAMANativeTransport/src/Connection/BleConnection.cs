@@ -37,6 +37,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
 
         private bool disconnecting = false;
         private IBleService amaService;
+        private GattSession gattSession;
 
         private readonly string[] essentialBondedDevicePorperties = new string[]
         {
@@ -161,7 +162,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
             {
                 Log.Info($"{this} Disconnecting");
                 //clean up the resources of this connection
-                Dispose();
+                await DisposeAsync();
                 Log.Info($"{this} Disconnected");
             }
             catch (Exception e)
@@ -223,7 +224,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 }
                 // Any other error releases the device and service, so the next attempt starts from
                 // a fresh device.
-                Dispose();
+                await DisposeAsync();
                 return false;
             }
             Log.Info($"{this} Connected: {connected}");
@@ -277,18 +278,27 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         /// <summary>
         /// Method to clean up all allocated ressources
         /// </summary>
-        public async void Dispose()
+        public void Dispose()
         {
+            _ = DisposeAsync();
+        }
+
+        /// <summary>
+        /// Releases the service and the device; DisconnectAsync and a failed ConnectAsync await it.
+        /// </summary>
+        private async Task DisposeAsync()
+        {
+            Log.Trace("Disposing services");
+            // The service is cleared before the device because it was created from that
+            // device's GATT services, and outside the device semaphore, because a service load
+            // holds the service semaphore while it waits for the device semaphore.
+            await ClearService();
+
             // Shares the device semaphore with ConnectBluetoothLeDeviceAsync, so the device cannot
             // be disposed while a connect is assigning it.
             await DeviceAccessSemaphore.WaitAsync();
             try
             {
-                Log.Trace("Disposing services");
-                // The service is cleared before the device because it was created from that
-                // device's GATT services.
-                await ClearService();
-
                 Log.Trace("Disposing BluetoothLEDevice");
                 if (BluetoothLeDevice != null)
                 {
@@ -469,6 +479,8 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
             deviceToDispose.GattServicesChanged -= GattServicesChanged;
             IsPaired = false;
             IsConnected = false;
+            gattSession?.Dispose();
+            gattSession = null;
             deviceToDispose.Dispose();
         }
 
@@ -584,6 +596,10 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                         Log.Warn("The AmaService is still unreachable, will throw exception...");
                         throw new MomTheBTStackDidItAgainException("Could not reach service!");
                     }
+                    if (result.Status == GattCommunicationStatus.Success && result.Services.Count > 0)
+                    {
+                        amaService = await BleService.CreateAsync(result.Services[0]);
+                    }
                 }
 
                 // Other failures throw only when a protocol error was reported; otherwise
@@ -673,7 +689,8 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                     // NotConnectedException.
                     for (int retries = 10; retries > 0 && !isConnectable; retries--)
                     {
-                        isConnectable = IsConnectable(deviceInformation);
+                        // Read afresh each time, as the enumerated entry does not follow the device.
+                        isConnectable = IsConnectable(await DeviceInformation.CreateFromIdAsync(deviceInformation.Id, essentialBondedDevicePorperties, DeviceInformationKind.AssociationEndpoint));
                         if (isConnectable)
                         {
                             break;
@@ -697,10 +714,9 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         /// </summary>
         private bool DoesAddressMatch(DeviceInformation deviceInformation)
         {
-            // Lowercase hex without leading zeros, for example 0x0A1B2C3D4E5F becomes
-            // "a1b2c3d4e5f", while the system address "0A:1B:2C:3D:4E:5F" becomes "0A1B2C3D4E5F"
-            // after the colons are removed, so addresses with a leading zero digit do not match.
-            string targetBluetoothAddress = $"{LastUsedAddress:x}";
+            // Twelve hex digits, for example 0x0A1B2C3D4E5F becomes "0a1b2c3d4e5f", as the system
+            // address "0A:1B:2C:3D:4E:5F" does after the colons are removed.
+            string targetBluetoothAddress = $"{LastUsedAddress:x12}";
             string deviceBluetoothAddress = ((string)deviceInformation.Properties["System.Devices.Aep.DeviceAddress"])?.Replace(":", "");
             return string.Equals(targetBluetoothAddress, deviceBluetoothAddress, StringComparison.OrdinalIgnoreCase);
         }
@@ -714,6 +730,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 Log.Trace($"Actual {nameof(gs.SessionStatus)} is '{gs.SessionStatus}'.");
                 // Asks Windows to keep the link open while this session object exists.
                 gs.MaintainConnection = true;
+                gattSession = gs;
             }
         }
 

@@ -20,6 +20,11 @@ namespace Windows.Devices.Enumeration
         ConfirmPinMatch = 8
     }
 
+    public enum DeviceInformationKind
+    {
+        AssociationEndpoint = 5
+    }
+
     public enum DevicePairingResultStatus
     {
         Paired = 0,
@@ -72,6 +77,15 @@ namespace Windows.Devices.Enumeration
             }
 
             return AsyncOperation.FromResult(new DeviceInformationCollection(devices.Select(device => new DeviceInformation(device)).ToList()));
+        }
+
+        /// <summary>
+        /// A new snapshot of a known device; an unknown id throws, as it does on Windows.
+        /// </summary>
+        public static IAsyncOperation<DeviceInformation> CreateFromIdAsync(string deviceId, IEnumerable<string> additionalProperties, DeviceInformationKind kind)
+        {
+            var found = BluetoothLEStack.FindDevice(deviceId) ?? throw new ArgumentException("Element not found.", nameof(deviceId));
+            return AsyncOperation.FromResult(new DeviceInformation(found));
         }
     }
 

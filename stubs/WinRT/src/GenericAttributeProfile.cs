@@ -229,7 +229,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     /// <summary>
     /// The GATT session with a remote device; keeping the connection brings the link up.
     /// </summary>
-    public sealed class GattSession
+    public sealed class GattSession : IDisposable
     {
         private readonly RemoteDevice remote;
         private bool maintainConnection;
@@ -257,6 +257,14 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         public static IAsyncOperation<GattSession> FromDeviceIdAsync(BluetoothDeviceId deviceId)
         {
             return AsyncOperation.FromResult(new GattSession(BluetoothLEStack.FindDevice(deviceId.Id)));
+        }
+
+        /// <summary>
+        /// Closing the session stops keeping the connection.
+        /// </summary>
+        public void Dispose()
+        {
+            maintainConnection = false;
         }
     }
 }
