@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using AmaUtils;
 using AmaUtils.BLE;
@@ -63,6 +64,42 @@ namespace Tests.Ble
             }
             finally
             {
+                detector.Stop();
+            }
+        }
+
+        [Fact]
+        public void PairingAdvertisementsArrivingTogetherAreHandledOnce()
+        {
+            int requests = 0;
+            var handled = new TaskCompletionSource<bool>();
+            var detector = new TargetDetector { PairingRequested = connection => { Interlocked.Increment(ref requests); return handled.Task; } };
+            detector.Start();
+            try
+            {
+                for (int round = 0; round < 50; round++)
+                {
+                    // Watcher threads deliver the same device's advertisement at the same moment,
+                    // while the first one is still being handled.
+                    var together = new Barrier(8);
+                    var threads = Enumerable.Range(0, 8).Select(i => new Thread(() =>
+                    {
+                        together.SignalAndWait();
+                        BluetoothLEStack.ReceiveAdvertisement(Address, -60, BluetoothLEAdvertisementType.ConnectableUndirected, Advertisement("pairing"));
+                    })).ToList();
+                    threads.ForEach(thread => thread.Start());
+                    threads.ForEach(thread => thread.Join());
+
+                    Assert.Equal(1, requests);
+                    requests = 0;
+                    handled.SetResult(true);
+                    handled = new TaskCompletionSource<bool>();
+                    Thread.Sleep(10);
+                }
+            }
+            finally
+            {
+                handled.SetResult(true);
                 detector.Stop();
             }
         }

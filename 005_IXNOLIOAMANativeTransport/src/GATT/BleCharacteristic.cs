@@ -74,8 +74,8 @@ namespace IXNOLIO.AMA.NativeTransport.GATT
 
                 GattCharacteristicProperties properties = Characteristic.CharacteristicProperties;
 
-                // Either write property is enough. When neither is present, this returns false
-                // without contacting the device.
+                // Either write property is enough, and the write uses the one present. When
+                // neither is present, this returns false without contacting the device.
                 if (!properties.HasFlag(GattCharacteristicProperties.Write) && !properties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse))
                 {
                     Log.Error("Characteristic is not writable");
@@ -89,7 +89,7 @@ namespace IXNOLIO.AMA.NativeTransport.GATT
                 IBuffer buffer = dataWriter.DetachBuffer();
 
                 // BT_Code: Writes the value from the buffer to the characteristic.
-                GattWriteResult result = await Characteristic.WriteValueWithResultAsync(buffer, GattWriteOption.WriteWithoutResponse);
+                GattWriteResult result = await Characteristic.WriteValueWithResultAsync(buffer, properties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse) ? GattWriteOption.WriteWithoutResponse : GattWriteOption.WriteWithResponse);
 
                 // A failed status gives false, while exceptions are logged and rethrown.
                 if (result.Status == GattCommunicationStatus.Success)

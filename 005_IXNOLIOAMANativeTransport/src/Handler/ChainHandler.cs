@@ -19,7 +19,7 @@ namespace IXNOLIO.AMA.NativeTransport.Handler
         private readonly IList<IAdvertisementHandler> handlers;
 
         /// <summary>
-        /// A plain list with no locking; watcher callbacks arrive on several threads.
+        /// Watcher callbacks arrive on several threads, so the list is used only under its lock.
         /// </summary>
         private readonly List<string> currentlyProcessedAdvertisements = new List<string>();
 
@@ -46,12 +46,15 @@ namespace IXNOLIO.AMA.NativeTransport.Handler
 
             // Drops advertisements from a device whose earlier advertisement is still being
             // processed, rather than queueing them.
-            if (currentlyProcessedAdvertisements.Contains(advertisement.DeviceId))
+            lock (currentlyProcessedAdvertisements)
             {
-                return;
+                if (currentlyProcessedAdvertisements.Contains(advertisement.DeviceId))
+                {
+                    return;
+                }
+
+                currentlyProcessedAdvertisements.Add(advertisement.DeviceId);
             }
-            
-            currentlyProcessedAdvertisements.Add(advertisement.DeviceId);
 
             try
             {
@@ -69,7 +72,10 @@ namespace IXNOLIO.AMA.NativeTransport.Handler
                 try
                 {
                     // List.Remove returns false rather than throwing when the id is absent.
-                    currentlyProcessedAdvertisements.Remove(advertisement.DeviceId);
+                    lock (currentlyProcessedAdvertisements)
+                    {
+                        currentlyProcessedAdvertisements.Remove(advertisement.DeviceId);
+                    }
                 }
                 catch (ArgumentOutOfRangeException argOutOfRangeEx)
                 {

@@ -147,12 +147,12 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
 
             LogAdvertisementEvent(args, advertisement);
 
-            // Handler is dereferenced here, so an advertisement that arrives after Handler is set
-            // to null throws.
-            if (advertisement != null && Handler.Supports(advertisement))
+            // Read once, as Stop may set Handler to null while an advertisement is delivered.
+            var handler = Handler;
+            if (advertisement != null && handler != null && handler.Supports(advertisement))
             {
                 // Not awaited, so exceptions from the task are not observed here.
-                Handler.HandleAsync(advertisement);
+                handler.HandleAsync(advertisement);
             }
         }
 
@@ -168,8 +168,9 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
             var rssi = eventArgs.RawSignalStrengthInDBm;
 
             var manufacturerName = "Unkown";
-            // Assumes the advertisement is not null; passing null throws when logging is on.
-            var advertisementTypeString = amaAdvertisement.GetType().Name;
+            // A null advertisement (one the watcher did not turn into an AMA advertisement) is
+            // logged without type and device id.
+            var advertisementTypeString = amaAdvertisement?.GetType().Name;
             if (eventArgs.Advertisement.ManufacturerData.Count > 0)
             {
                 var md = eventArgs.Advertisement.ManufacturerData[0];
@@ -194,7 +195,7 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
             }
 
             AdvertisementLog.Trace($"{type} / {advertisementTypeString}" +
-                              $"  AMA-Id: {amaAdvertisement.DeviceId} BT-Adr: {eventArgs.BluetoothAddress:x} " +
+                              $"  AMA-Id: {amaAdvertisement?.DeviceId} BT-Adr: {eventArgs.BluetoothAddress:x} " +
                               $"RSSI: {rssi} Srv-Count: {eventArgs.Advertisement.ServiceUuids.Count} Man+Count: {eventArgs.Advertisement.ManufacturerData.Count} " +
                               $"Manufacturer {manufacturerName} DataSections: {dataSections}");
         }
