@@ -31,9 +31,9 @@ namespace IXNOLIO.AMA.DeviceService
         public void Reset()
         {
             waitingForInitialRssiValues = true;
+            signalQueueMutex.WaitOne();
             signalQueue.Clear();
-            signalQueueMutex.Dispose();
-            signalQueueMutex = new Mutex();
+            signalQueueMutex.ReleaseMutex();
             initialRssiValues.Clear();
             lastDenoisedRssi = 0;
         }

@@ -212,7 +212,10 @@ namespace Phone
             }
         }
 
-        private async Task SendAsync(AmaMessage message)
+        /// <summary>
+        /// Sends a message of the phone's own, as the typed commands do.
+        /// </summary>
+        public async Task SendAsync(AmaMessage message)
         {
             Print("sends", message);
             await client.SendAsync(message, CancellationToken.None);

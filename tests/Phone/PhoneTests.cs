@@ -41,7 +41,7 @@ namespace Tests.Phone
         }
 
         [Fact]
-        public async Task PairingCachesTheCertificateAndLoginStopsAtTheLicence()
+        public async Task PairingCachesTheCertificateAndLoginsStopAtTheLicence()
         {
             Assert.Equal("1234567890abcd", service.AmaClient.PairedDevice.DeviceId);
             Assert.Equal(PairedPhone.Upn, service.AmaClient.Upn);
@@ -56,6 +56,14 @@ namespace Tests.Phone
             {
                 await phone.Phone.RunAsync("login");
                 Assert.True(await LogCapture.WaitForAsync("has no license, will not login", logged));
+
+                logged = LogCapture.Count;
+                await phone.Phone.RunAsync($"password {PairedPhone.Upn} secret");
+                Assert.True(await LogCapture.WaitForAsync("has no license, will not login", logged));
+                // That login used up the nonce: one without a nonce is refused.
+                var refused = phone.WaitForAsync<ErrorMessage>(m => m.Code == "030001");
+                await phone.Phone.SendAsync(new LoginWithPasswordRequest { Nonce = string.Empty, User = PairedPhone.Upn, Password = "secret" });
+                await refused;
             }
             finally
             {
@@ -76,6 +84,28 @@ namespace Tests.Phone
             var certificate = new X509Certificate2(phone.Phone.Card.Get(LoginCertificate).Certificate);
             Assert.True(certificate.GetRSAPublicKey().VerifyHash(Encoding.UTF8.GetBytes(digest), pipe.Written.Single(),
                 HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
+        }
+
+        [Fact]
+        public async Task KeystoreSignWithSessionPinAsksForThePinUntilThePhoneSigned()
+        {
+            var pinPipe = new FakePipe(Encoding.ASCII.GetBytes("chrome"), "alice");
+            await service.SessionPinCallback(pinPipe, "chrome");
+            string pin = Encoding.ASCII.GetString(pinPipe.Written.Single());
+            string digest = new string('d', 32);
+
+            // The phone has no such certificate and answers with an error.
+            var failed = phone.WaitForAsync<SignatureRequest>();
+            var failing = new FakePipe(Encoding.UTF8.GetBytes($"unknown|{digest}|SHA256|{pin}"));
+            await service.KeystoreCallback(failing, "chrome");
+            Assert.True((await failed).PinNeeded);
+            Assert.Empty(failing.Written);
+
+            var again = phone.WaitForAsync<SignatureRequest>();
+            var signing = new FakePipe(Encoding.UTF8.GetBytes($"{LoginCertificate}|{digest}|SHA256|{pin}"));
+            await service.KeystoreCallback(signing, "chrome");
+            Assert.True((await again).PinNeeded);
+            Assert.Single(signing.Written);
         }
 
         [Fact]

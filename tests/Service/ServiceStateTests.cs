@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading.Tasks;
 using IXNOLIO.AMA.DeviceService;
 using IXNOLIO.AMA.DeviceService.AmaClient;
 using IXNOLIO.AMA.DeviceService.IPC.Server;
@@ -55,6 +56,39 @@ namespace Tests.Service
 
             Assert.Equal("first", cache.GetSessionPin("pin-rules").ProcessName);
             Assert.Null(cache.GetSessionPin("unknown"));
+        }
+
+        [Fact]
+        public void SessionPinCacheKeepsPinsAddedFromManyThreads()
+        {
+            var cache = SessionPinCache.GetInstance();
+            var pins = Enumerable.Range(0, 20000).Select(i => "parallel-" + i).ToList();
+
+            Parallel.ForEach(pins, pin => cache.AddPin(new SessionPinCacheItem { Pin = pin }));
+
+            Assert.All(pins, pin => Assert.True(cache.HasPin(pin)));
+        }
+
+        [Fact]
+        public void RssiWatcherResetsWhileAnotherWatches()
+        {
+            var watching = new RssiWatcher();
+            var other = new RssiWatcher();
+            DateTime end = DateTime.Now.AddSeconds(1);
+
+            Task watch = Task.Run(() =>
+            {
+                while (DateTime.Now < end)
+                {
+                    watching.Watch(-60);
+                }
+            });
+            while (DateTime.Now < end)
+            {
+                other.Reset();
+            }
+
+            watch.Wait();
         }
 
         [Fact]

@@ -294,18 +294,16 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
 
             // indicates to use cached session pin from pin window
+            SessionPinCacheItem sessionPinCache = null;
             if (dataArray.Length > 3)
             {
                 string sessionPin = dataArray[3];
 
-                SessionPinCacheItem sessionPinCache = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
+                sessionPinCache = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
                 CheckIfProcessIsWhitelisted(sessionPinCache);
 
                 signMessage.ProcessName = sessionPinCache.ProcessName;
                 signMessage.PinNeeded = sessionPinCache.VerificationNeeded;
-
-                // lower to next pin request if cached
-                sessionPinCache.VerificationNeeded = false;
             }
 
             CancellationTokenSource getSignatureCancellationTokenSource = new CancellationTokenSource(timeout);
@@ -318,6 +316,12 @@ namespace IXNOLIO.AMA.DeviceService.Device
             finally
             {
                 userNotifications.HideAuthenticationRequiredMessage(signMessage.SequenceId);
+            }
+
+            // lower to next pin request if cached, once the phone has signed
+            if (sessionPinCache != null)
+            {
+                sessionPinCache.VerificationNeeded = false;
             }
 
             Log.Info($"{this}: Received signature.");
@@ -365,8 +369,8 @@ namespace IXNOLIO.AMA.DeviceService.Device
                 }
                 
                 // Verification is waived for later calls with this session PIN only after a
-                // signature with a matching nonce, unlike the string overload, which clears it
-                // before sending.
+                // signature with a matching nonce; the string overload clears it once the
+                // signature has arrived.
                 sessionPinCacheItem.VerificationNeeded = false;
 
                 Log.Info($"{this}: Received signature.");
@@ -1161,7 +1165,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
         /// </summary>
         private async Task HandleLoginWithPasswordRequest(LoginWithPasswordRequest loginRequest)
         {
-            if (!string.Equals(loginRequest.Nonce,  ActualNonce))
+            if (string.IsNullOrEmpty(ActualNonce) || !string.Equals(loginRequest.Nonce,  ActualNonce))
             {
                 Log.Warn($"{this} Attempt to login with invalid nonce. Expected: {ActualNonce} => received: {loginRequest.Nonce}");
                 AmaMessage error = new ErrorMessage

@@ -27,8 +27,8 @@ namespace IXNOLIO.AMA.DeviceService.Smartcard
         private static readonly Logger Log = LogManager.GetCurrentClassLogger();
         private static readonly TimeSpan ValidFor = TimeSpan.FromHours(24);
         /// <summary>
-        /// Plain Dictionary with no locking; the timer callback runs on a thread-pool thread while
-        /// callers use it from others.
+        /// Every access locks it: the timer callback runs on a thread-pool thread while callers
+        /// use it from others.
         /// </summary>
         private readonly Dictionary<string,SessionPinCacheItem> cache;
         private static SessionPinCache instance = new SessionPinCache();
@@ -51,35 +51,47 @@ namespace IXNOLIO.AMA.DeviceService.Smartcard
         public void AddPin(SessionPinCacheItem sessionPinCacheItem)
         {
             sessionPinCacheItem.CacheTime = DateTime.Now;
-            // A duplicate PIN is dropped and the existing entry keeps its original time; a null
-            // Pin throws.
-            if (HasPin(sessionPinCacheItem.Pin))
+            lock (cache)
             {
-                Log.Warn("SessionPin already in Cache, won't add!");
-                return;
+                // A duplicate PIN is dropped and the existing entry keeps its original time; a null
+                // Pin throws.
+                if (HasPin(sessionPinCacheItem.Pin))
+                {
+                    Log.Warn("SessionPin already in Cache, won't add!");
+                    return;
+                }
+                sessionPinCacheItem.CacheTime = DateTime.Now;
+                cache.Add(sessionPinCacheItem.Pin, sessionPinCacheItem);
             }
-            sessionPinCacheItem.CacheTime = DateTime.Now;
-            cache.Add(sessionPinCacheItem.Pin, sessionPinCacheItem);
         }
 
         public SessionPinCacheItem GetSessionPin(string pin)
         {
-            // A PIN that is unknown or already expired returns null, never throws.
-            if (cache.TryGetValue(pin, out var sessionPinCacheItem))
-                return sessionPinCacheItem;
+            lock (cache)
+            {
+                // A PIN that is unknown or already expired returns null, never throws.
+                if (cache.TryGetValue(pin, out var sessionPinCacheItem))
+                    return sessionPinCacheItem;
 
-            return null;
+                return null;
+            }
         }
 
         public bool HasPin(string pin)
         {
-           return cache.Keys.Contains(pin);
+           lock (cache)
+           {
+               return cache.Keys.Contains(pin);
+           }
         }
 
         public void Clear()
         {
             Log.Info("Clearing all entries...");
-            cache.Clear();
+            lock (cache)
+            {
+                cache.Clear();
+            }
         }
 
         private void CheckExpiration()
@@ -109,7 +121,10 @@ namespace IXNOLIO.AMA.DeviceService.Smartcard
 
         private void OnTimerElapsed(object sender, EventArgs e)
         {
-            CheckExpiration();
+            lock (cache)
+            {
+                CheckExpiration();
+            }
         }
     }
 }

@@ -99,9 +99,14 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Server
         private RijndaelManaged GetRijndaelManaged(byte[] iv)
         {
             var ipcsecret = ReadKey();
+            if (ipcsecret.Length == 0)
+            {
+                throw new CryptographicException("No pipe secret available.");
+            }
+
             var secretKey = new byte[16];
-            // A short or empty secret leaves the rest of the key as zero bytes; anything past 16
-            // bytes is ignored.
+            // A short secret leaves the rest of the key as zero bytes; anything past 16 bytes is
+            // ignored.
             Array.Copy(ipcsecret, secretKey, Math.Min(secretKey.Length, ipcsecret.Length));
 
             return new RijndaelManaged
