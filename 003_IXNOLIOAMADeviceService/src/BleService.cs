@@ -562,7 +562,7 @@ namespace IXNOLIO.AMA.DeviceService
             IPipeCryptor pipeCryptor = new PipeCryptor();
             PipeServerManager = new PipeServerManager(pipeCryptor);
             // Pipe servers start before Bluetooth detection exists, so requests can arrive while
-            // TargetDetector is still null. HandleCpReadyState checks for that.
+            // TargetDetector is still null. HandleCpReadyState and MakeVisible check for that.
             StartPipeServer();
 
             // Must be assigned before the first SendStateAsync call, which dereferences it.
@@ -718,6 +718,12 @@ namespace IXNOLIO.AMA.DeviceService
         /// </summary>
         private async Task MakeVisible()
         {
+            if (this.TargetDetector == null)
+            {
+                await this.SendStateAsync(Texte.BluetoothStartupFailed());
+                return;
+            }
+
             var secondsToBeVisible = 30;
             try
             {

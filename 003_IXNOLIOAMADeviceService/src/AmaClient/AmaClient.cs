@@ -976,6 +976,10 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
                     {
                         qrCodeImage.Save(fileStream, System.Drawing.Imaging.ImageFormat.Bmp);
                     }
+                    qrCodeImage.Dispose();
+                    qrCode.Dispose();
+                    qrCodeData.Dispose();
+                    qrGenerator.Dispose();
                 }
 
                 // show QR code image
@@ -1103,6 +1107,10 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
                 Log.Info($"Now paired with {device}.");
 
                 this.PairedDevice = device;
+            }
+            else
+            {
+                return;
             }
 
             this.Upn = await this.PairedDevice.GetActualUpn();

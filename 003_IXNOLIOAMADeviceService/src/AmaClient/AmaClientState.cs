@@ -43,7 +43,7 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
             if (File.Exists(filePath))
             {
 
-                if (File.GetLastAccessTime(filePath) > DateTime.Now.AddMilliseconds(-1*validMilliseconds))
+                if (File.GetLastWriteTime(filePath) > DateTime.Now.AddMilliseconds(-1*validMilliseconds))
                 {
                     using (StreamReader stream = new StreamReader(filePath))
                     {

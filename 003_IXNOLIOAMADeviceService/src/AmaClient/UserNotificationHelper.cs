@@ -43,9 +43,12 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
         {
             foreach (var process in Process.GetProcesses())
             {
-                if (process.ProcessName.Contains(NotificationExe))
+                using (process)
                 {
-                    return true;
+                    if (process.ProcessName.Contains(NotificationExe))
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
