@@ -99,8 +99,12 @@ namespace Fallback
             Log.Info("Changing STP to new value...");
 
             // After this call the TPM key accepts only the new secret, so if the following send
-            // fails the server no longer holds the working value.
-            keyStorage.ChangeKeyAuth(upn, oldStpData, newStpData);
+            // fails the key is changed back to the value the server holds. A failed change leaves
+            // the renewal pending for the next run.
+            if (!keyStorage.ChangeKeyAuth(upn, oldStpData, newStpData))
+            {
+                return;
+            }
 
             Log.Info("STP successful changed");
 
@@ -115,6 +119,10 @@ namespace Fallback
                 // The registry service was created during the StpTime lookup above, so it is not
                 // null here.
                 registryService.Remove(usernameWithoutDomain + "/StpTime");
+            }
+            else
+            {
+                keyStorage.ChangeKeyAuth(upn, newStpData, oldStpData);
             }
         }
 
@@ -156,15 +164,16 @@ namespace Fallback
 
                 string keyProtectionStpAsString = keyProtectionStp.ToHex();
 
-                // The result is ignored here, unlike the renewal path; the new key is used
-                // regardless.
-                await SendStpToAmaServer(upn, keyProtectionStpAsString, amaServerUri);
+                // As in the renewal path, the renew flag and the old certificate are kept when the
+                // server does not store the new secret; the logon below uses the new key regardless.
+                if (await SendStpToAmaServer(upn, keyProtectionStpAsString, amaServerUri))
+                {
+                    RemoveForceRenewalFlag(usernameWithoutDomain);
 
-                RemoveForceRenewalFlag(usernameWithoutDomain);
-
-                // Removal comes last so the old certificate stays available if any earlier step
-                // throws.
-                CertApiWrapper.RemoveOldFallbackCertificateIfExists(existingFallbackSerial);
+                    // Removal comes last so the old certificate stays available if any earlier step
+                    // throws.
+                    CertApiWrapper.RemoveOldFallbackCertificateIfExists(existingFallbackSerial);
+                }
 
                 // The hex form of the secret doubles as the logon PIN.
                 DoBackgroundLogin(upn, keyProtectionStpAsString);
@@ -247,8 +256,11 @@ namespace Fallback
             Uri responseUrl = new Uri(amaServerUriString);
             string amaServerHostFromUri = responseUrl.Host;
 
-            Ping ping = new Ping();
-            PingReply pingReply = ping.Send(amaServerHostFromUri);
+            PingReply pingReply;
+            using (Ping ping = new Ping())
+            {
+                pingReply = ping.Send(amaServerHostFromUri);
+            }
             if (pingReply?.Status == IPStatus.Success)
             {
                 Log.Info("Seems I'm online");
@@ -271,10 +283,12 @@ namespace Fallback
         /// </summary>
         private byte[] GenerateKeyProtectionStp()
         {
-            var rngCsp = new System.Security.Cryptography.RNGCryptoServiceProvider();
-            byte[] otpRandomness = new byte[4];
-            rngCsp.GetBytes(otpRandomness);
-            return otpRandomness;
+            using (var rngCsp = new System.Security.Cryptography.RNGCryptoServiceProvider())
+            {
+                byte[] otpRandomness = new byte[4];
+                rngCsp.GetBytes(otpRandomness);
+                return otpRandomness;
+            }
         }
 
         private async Task RequestAndStoreCertificate(string upn, string amaServerUri, byte[] keyProtectionStp,

@@ -24,7 +24,8 @@ static uint64_t next_luid = 1000;
 uint32_t LsaNtStatusToWinError(NTSTATUS status) { return status; }
 BOOL AllocateLocallyUniqueId(uint64_t *luid) { *luid = __sync_fetch_and_add(&next_luid, 1); return 1; }
 
-/* secur32: the LSA accepts the connection, knows every package and logs the user on. */
+/* secur32: the LSA accepts the connection, knows every package and logs the user on, handing out
+   a profile buffer (freed with LsaFreeReturnBuffer) and a token handle (closed with CloseHandle). */
 NTSTATUS LsaConnectUntrusted(void **lsaHandle) { *lsaHandle = (void *)1; return STATUS_SUCCESS; }
 NTSTATUS LsaDeregisterLogonProcess(void *lsaHandle) { return STATUS_SUCCESS; }
 NTSTATUS LsaLookupAuthenticationPackage(void *lsaHandle, void *packageName, uint32_t *package)
@@ -36,21 +37,24 @@ NTSTATUS LsaLookupAuthenticationPackage(void *lsaHandle, void *packageName, uint
 /* QUOTA_LIMITS: five SIZE_T and a LARGE_INTEGER. */
 typedef struct { size_t limits[5]; int64_t timeLimit; } QUOTA_LIMITS;
 
+NTSTATUS LsaFreeReturnBuffer(void *buffer) { free(buffer); return STATUS_SUCCESS; }
+
 NTSTATUS LsaLogonUser(void *lsaHandle, void *originName, int32_t logonType, uint32_t package,
                       void *authInfo, uint32_t authInfoLength, void *localGroups, void *sourceContext,
                       void **profileBuffer, uint32_t *profileBufferLength, uint64_t *logonId,
                       void **token, QUOTA_LIMITS *quotas, NTSTATUS *subStatus)
 {
-    *profileBuffer = 0;
-    *profileBufferLength = 0;
+    *profileBufferLength = 16;
+    *profileBuffer = calloc(1, *profileBufferLength);
     AllocateLocallyUniqueId(logonId);
-    *token = 0;
+    *token = (void *)2;
     memset(quotas, 0, sizeof(QUOTA_LIMITS));
     *subStatus = STATUS_SUCCESS;
     return STATUS_SUCCESS;
 }
 
 /* kernel32 */
+BOOL CloseHandle(void *objectHandle) { return 1; }
 void RtlMoveMemory(void *destination, const void *source, size_t length) { memmove(destination, source, length); }
 void RtlFillMemory(void *destination, size_t length, uint8_t fill) { memset(destination, fill, length); }
 

@@ -15,6 +15,10 @@ using Fallback.Logon;
 using Fallback.Registry;
 using Fallback.TPM;
 using Fallback.Util;
+using Microsoft.Win32;
+using NLog;
+using NLog.Config;
+using NLog.Targets;
 using Org.BouncyCastle.Asn1;
 using Org.BouncyCastle.Asn1.Pkcs;
 using Org.BouncyCastle.Asn1.X509;
@@ -57,12 +61,76 @@ namespace Tests.Fallback
                 Assert.NotEqual(stp, newStp);
                 Assert.Null(registry.Load("carol/StpTime"));
                 Assert.Throws<TpmException>(() => TpmAccess.ChangeKeyAuthentication(Upn, stp.ToByteArray(), Auth));
+                Assert.False(new TpmKeyStorage().ChangeKeyAuth(Upn, stp.ToByteArray(), Auth));
                 TpmAccess.ChangeKeyAuthentication(Upn, newStp.ToByteArray(), Auth);
             }
             finally
             {
                 server.Stop();
                 RemoveFallbackCertificates(Upn);
+            }
+        }
+
+        [Fact]
+        public async Task KeepsTheOldStpAndTheRenewFlagWhenTheServerRefusesTheNewStp()
+        {
+            Server server = StartServer();
+            var registry = new MemoryRegistry { ["InitFallback"] = "1", ["AmaServerUri"] = server.BaseUri, ["StpMaxValidity"] = "24" };
+            TpmAccess.SetRegistryService(registry);
+            var fallback = new TpmFallback();
+            fallback.SetRegistryService(registry);
+            fallback.SetLogonHelper(new RecordingLogon());
+            try
+            {
+                await fallback.InitFallbackForUserAsync(Upn);
+                string stp = await new AmaServerClient().RequestOldStp(Upn, server.BaseUri, new GetStpParameters { Hostname = Environment.MachineName });
+                server.StoresStps = false;
+
+                registry["carol/StpTime"] = SystemTimeBytes(DateTime.Now.AddHours(-25));
+                await fallback.InitFallbackForUserAsync(Upn);
+                Assert.NotNull(registry.Load("carol/StpTime"));
+                Assert.True(new TpmKeyStorage().ChangeKeyAuth(Upn, stp.ToByteArray(), Auth));
+
+                registry.Remove("carol/StpTime");
+                registry["carol/FallbackRenew"] = "1";
+                await fallback.InitFallbackForUserAsync(Upn);
+                Assert.Equal("1", registry.Load("carol/FallbackRenew"));
+            }
+            finally
+            {
+                server.Stop();
+                RemoveFallbackCertificates(Upn);
+            }
+        }
+
+        [Fact]
+        public void StoringAKeyBlobLeavesItOutOfTheLog()
+        {
+            LoggingConfiguration configuration = LogManager.Configuration;
+            var logged = new MemoryTarget { Layout = "${message}" };
+            var trace = new LoggingConfiguration();
+            trace.AddRuleForAllLevels(logged);
+            LogManager.Configuration = trace;
+            bool keyExisted;
+            using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"Software\IXNOLIO"))
+            {
+                keyExisted = key != null;
+            }
+            var registry = new RegistryService();
+            try
+            {
+                registry.Store("carol/Blob", "0A0B|0C0D");
+                Assert.Equal("0A0B|0C0D", registry.Load("carol/Blob"));
+                Assert.DoesNotContain(logged.Logs, line => line.Contains("0A0B"));
+            }
+            finally
+            {
+                registry.Remove("carol/Blob");
+                if (!keyExisted)
+                {
+                    Registry.LocalMachine.DeleteSubKeyTree(@"Software\IXNOLIO");
+                }
+                LogManager.Configuration = configuration;
             }
         }
 

@@ -3,9 +3,9 @@ namespace Fallback.Enroll
     enum FailureReason
     {
         /// <summary>
-        /// Numbers are explicit and out of declaration order; keep them when adding members.
+        /// Numbers are explicit and are the SCEP failInfo codes; keep them when adding members.
         /// </summary>
-        BadAlg = 9,
+        BadAlg = 0,
         BadMessageCheck = 1,
         BadRequest = 2,
         BadTime = 3,

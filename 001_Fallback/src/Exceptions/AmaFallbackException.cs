@@ -15,6 +15,6 @@ namespace Fallback.Exceptions
 
         public AmaFallbackException(string message, Exception inner) : base(message, inner) { }
 
-        protected AmaFallbackException(SerializationInfo info, StreamingContext context) { }
+        protected AmaFallbackException(SerializationInfo info, StreamingContext context) : base(info, context) { }
     }
 }

@@ -57,8 +57,8 @@ namespace Fallback.Logon
                         WinStatusCodes subStatus;
                         QUOTA_LIMITS quotas;
 
-                        // The token, profile buffer and substatus are discarded, so only the
-                        // status reaches the caller.
+                        // The token and profile buffer are released and the substatus is
+                        // discarded, so only the status reaches the caller.
                         statusCode = LsaLogonUser(
                             lsaHandle,
                             ref originString.LsaString,
@@ -67,11 +67,19 @@ namespace Fallback.Logon
                             package.KerbInteractiveLogonPtr,
                             (uint)package.Length,
                             IntPtr.Zero,
-                            ref tokSource, out tokenInfo,
+                            ref tokSource, out profileBuffer,
                             out profileBufferLength,
                             out logonId,
-                            out profileBuffer,
+                            out tokenInfo,
                             out quotas, out subStatus);
+                        if (tokenInfo != IntPtr.Zero)
+                        {
+                            CloseHandle(tokenInfo);
+                        }
+                        if (profileBuffer != IntPtr.Zero)
+                        {
+                            LsaFreeReturnBuffer(profileBuffer);
+                        }
                     }
                 }
                 finally

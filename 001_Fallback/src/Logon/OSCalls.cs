@@ -155,6 +155,11 @@ namespace Fallback.Logon
             );
 
         [DllImport("secur32.dll")]
+        public static extern WinStatusCodes LsaFreeReturnBuffer(
+            [In] IntPtr buffer
+            );
+
+        [DllImport("secur32.dll")]
         public static extern WinStatusCodes LsaConnectUntrusted(
             out IntPtr lsaHandle
             );

@@ -19,7 +19,7 @@ namespace Fallback.Registry
         {
             // Determine the operating system (32- or 64-bit) and 
             // set RegistyView accordingly to force 64-bit registry access.
-            RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+            using (RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
             // CreateSubKey also creates the key when it is missing, so a remove on a fresh machine
             // only logs a warning for the absent value.
             using (RegistryKey rk = localKeyX64.CreateSubKey(@"Software\IXNOLIO"))
@@ -37,12 +37,12 @@ namespace Fallback.Registry
 
         public void Store(string key, string value)
         {
-            // This trace writes the full key blobs to the log.
-            Log.Trace("Storing value " + value + " for " + key + "...");
+            // The value is left out of the trace: it holds the encrypted key blobs.
+            Log.Trace("Storing value for " + key + "...");
 
             // Determine the operating system (32- or 64-bit) and 
             // set RegistyView accordingly to force 64-bit registry access.
-            RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
+            using (RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
             using (RegistryKey rk = localKeyX64.CreateSubKey(@"Software\IXNOLIO"))
             {
                 Log.Trace("Found key to store subkey " + (rk?.ToString() ?? "No key!"));
@@ -55,13 +55,15 @@ namespace Fallback.Registry
         {
             // Determine the operating system (32- or 64-bit) and 
             // set RegistyView accordingly to force 64-bit registry access. 
-            RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32);
-            RegistryKey rk = localKeyX64.OpenSubKey(@"Software\IXNOLIO");
-            // A missing subkey or value both give null; callers must tell these apart from an
-            // empty string themselves.
-            if (rk?.GetValue(key) != null)
-                return rk.GetValue(key);
-            return null;
+            using (RegistryKey localKeyX64 = RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32))
+            using (RegistryKey rk = localKeyX64.OpenSubKey(@"Software\IXNOLIO"))
+            {
+                // A missing subkey or value both give null; callers must tell these apart from an
+                // empty string themselves.
+                if (rk?.GetValue(key) != null)
+                    return rk.GetValue(key);
+                return null;
+            }
         }
     }
 }

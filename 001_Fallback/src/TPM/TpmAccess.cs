@@ -202,15 +202,24 @@ namespace Fallback.TPM
 
             //load and change
             var primHandle = CreateEccPrimaryKey();
-            // The primary handle is created here and not flushed, so each call leaves one more
-            // loaded object in the TPM.
+            // Both handles are flushed after the change, also when it fails, so a call leaves no
+            // loaded objects in the TPM.
             var hSignKey = tpm.Load(primHandle, privateStruct, publicStruct);
             hSignKey.SetAuth(oldAuth);
 
             // ObjectChangeAuth returns a new private blob under the same parent; the old blob
             // still works with the old password, so only overwriting the registry value retires
             // it.
-            var newEncryptedKeys = tpm.ObjectChangeAuth(hSignKey, primHandle, newAuth);
+            TpmPrivate newEncryptedKeys;
+            try
+            {
+                newEncryptedKeys = tpm.ObjectChangeAuth(hSignKey, primHandle, newAuth);
+            }
+            finally
+            {
+                ClearHandle(hSignKey);
+                ClearHandle(primHandle);
+            }
 
             //finish
             StoreEncryptedKeys(label, newEncryptedKeys.GetTpmRepresentation(), publicStruct.GetTpmRepresentation());

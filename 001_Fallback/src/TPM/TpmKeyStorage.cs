@@ -1,3 +1,4 @@
+using System;
 using System.Security.Cryptography;
 using Fallback.Util;
 using NLog;
@@ -48,9 +49,16 @@ namespace Fallback.TPM
 
         public bool ChangeKeyAuth(string upn, byte[] oldAuth, byte[] newAuth)
         {
-            // Always returns true; failures surface only as exceptions from TpmAccess.
-            TpmAccess.ChangeKeyAuthentication(upn, oldAuth, newAuth);
-            return true;
+            try
+            {
+                TpmAccess.ChangeKeyAuthentication(upn, oldAuth, newAuth);
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Error(e, "Could not change the key authorization of " + upn);
+                return false;
+            }
         }
 
         internal RSACryptoServiceProvider GetPublicKey()

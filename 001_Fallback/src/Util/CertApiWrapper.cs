@@ -2,6 +2,7 @@ using NLog;
 using NewFrontiers.ProcessUtils;
 using System;
 using System.Collections.Generic;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography.X509Certificates;
@@ -101,14 +102,21 @@ namespace Fallback.Util
                 helper.ImpersonateCurrentUser();
             }
 
-            var certificate = GetCertificate(upn, fallback: false, StoreLocation.CurrentUser);
-            if (startImpersonation)
+            X509Certificate2 certificate;
+            try
             {
-                Log.Debug("Releasing impersonation.");
-                // Not in a finally block, so an exception during the lookup leaves the
-                // impersonation active.
-                bool releaseResult = helper.ReleaseImpersonation();
-                Log.Debug($"Releasing impersonation returned {releaseResult}.");
+                certificate = GetCertificate(upn, fallback: false, StoreLocation.CurrentUser);
+            }
+            finally
+            {
+                if (startImpersonation)
+                {
+                    Log.Debug("Releasing impersonation.");
+                    // In a finally block, so an exception during the lookup does not leave the
+                    // impersonation active.
+                    bool releaseResult = helper.ReleaseImpersonation();
+                    Log.Debug($"Releasing impersonation returned {releaseResult}.");
+                }
             }
 
             return certificate;
@@ -232,6 +240,10 @@ namespace Fallback.Util
                     store.Add(certificate);
                     store.Close();
                 }
+                else
+                {
+                    throw new Win32Exception(Marshal.GetLastWin32Error());
+                }
 
                 Log.Info("Successfully propagated fallback certificate to certificate store.");
             }
@@ -244,6 +256,7 @@ namespace Fallback.Util
             {
                 if (certProviderInfoPtr != IntPtr.Zero)
                 {
+                    Marshal.DestroyStructure(certProviderInfoPtr, typeof(CRYPT_KEY_PROV_INFO));
                     Marshal.FreeHGlobal(certProviderInfoPtr);
                 }
             }
