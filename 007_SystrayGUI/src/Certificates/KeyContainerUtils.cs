@@ -166,7 +166,8 @@ namespace SystrayGUI.Certificates
                 {
                     NCryptFreeBuffer(ppEnumState);
                 }
-                NCryptFreeObject(hProvider);
+                // The safe handle owns the provider and frees it once when disposed.
+                hProvider.Dispose();
             }
         }
     }
