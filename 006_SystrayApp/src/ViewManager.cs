@@ -84,12 +84,15 @@ namespace SystrayApp
                 : Properties.Resources.amalogo;
 
             //update QR code if main window is open
-            if (mainWindow != null)
+            // Closing the window on the UI thread resets the field at any time, so it is read once
+            // here and again on the UI thread.
+            var window = mainWindow;
+            if (window != null)
             {
                 // Invoke is synchronous, so the caller waits until the window has its new id.
-                mainWindow.Dispatcher.Invoke(() =>
+                window.Dispatcher.Invoke(() =>
                 {
-                    mainWindow.SetDeviceId(deviceId);
+                    mainWindow?.SetDeviceId(deviceId);
                 });
             }
         }
