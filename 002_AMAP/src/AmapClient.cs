@@ -107,10 +107,7 @@ namespace AMAP
             }
             catch
             {
-                lock (messageCompletionSources)
-                {
-                    messageCompletionSources.Remove(message.SequenceId);
-                }
+                ForgetMessageWaitingForResponse(message);
                 throw;
             }
 
@@ -119,10 +116,7 @@ namespace AMAP
             {
                 tcs.TrySetCanceled();
                 Log.Debug($"Sending message {message.SequenceId} was cancelled before it got an answer.");
-                lock (messageCompletionSources)
-                {
-                    messageCompletionSources.Remove(message.SequenceId);
-                }
+                ForgetMessageWaitingForResponse(message);
             }))
             {
                 return await tcs.Task;
@@ -145,6 +139,14 @@ namespace AMAP
                     messageCompletionSources.Remove(message.SequenceId);
                 }
                 messageCompletionSources.Add(message.SequenceId, tcs);
+            }
+        }
+
+        private void ForgetMessageWaitingForResponse(AmaMessage message)
+        {
+            lock (messageCompletionSources)
+            {
+                messageCompletionSources.Remove(message.SequenceId);
             }
         }
 
