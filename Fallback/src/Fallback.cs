@@ -253,8 +253,8 @@ namespace Fallback
         /// </summary>
         private bool IsAmaServerAvailable(string amaServerUriString)
         {
-            Uri responseUrl = new Uri(amaServerUriString);
-            string amaServerHostFromUri = responseUrl.Host;
+            Uri amaServerUri = new Uri(amaServerUriString);
+            string amaServerHostFromUri = amaServerUri.Host;
 
             PingReply pingReply;
             using (Ping ping = new Ping())
