@@ -326,13 +326,12 @@ namespace Fallback
         private void DoBackgroundLogin(string upn, string pin)
         {
             // A UPN without '@' yields a null domain.
-            string
-                domain = GetDomainFromUpn(
-                    upn);
+            string domain = GetDomainFromUpn(upn);
             if (logonHelper == null)
             {
-                    logonHelper = new LogonHelper();
-            }            logonHelper.LogonUser(upn, domain, pin);
+                logonHelper = new LogonHelper();
+            }
+            logonHelper.LogonUser(upn, domain, pin);
         }
 
         private string GetDomainFromUpn(string upn)
