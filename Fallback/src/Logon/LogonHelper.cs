@@ -36,9 +36,9 @@ namespace Fallback.Logon
                     uint authenticationPackage;
                     // Negotiate is looked up instead of Kerberos directly, which lets the LSA pick
                     // the package for the supplied logon structure.
-                    using (var kerberosString = new LsaStringWrapper(Encoding.ASCII.GetString(Encoding.ASCII.GetBytes("Negotiate"))))
+                    using (var packageName = new LsaStringWrapper(Encoding.ASCII.GetString(Encoding.ASCII.GetBytes("Negotiate"))))
                     {
-                        statusCode = LsaLookupAuthenticationPackage(lsaHandle, ref kerberosString.LsaString, out authenticationPackage);
+                        statusCode = LsaLookupAuthenticationPackage(lsaHandle, ref packageName.LsaString, out authenticationPackage);
                         if (statusCode != WinStatusCodes.STATUS_SUCCESS)
                         {
                             throw new Win32Exception((int)LsaNtStatusToWinError(statusCode));
