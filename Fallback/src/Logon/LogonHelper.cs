@@ -1,7 +1,6 @@
 using System;
 using System.ComponentModel;
 using NLog;
-using System.Text;
 using static Fallback.Logon.OSCalls;
 
 namespace Fallback.Logon
@@ -36,7 +35,7 @@ namespace Fallback.Logon
                     uint authenticationPackage;
                     // Negotiate is looked up instead of Kerberos directly, which lets the LSA pick
                     // the package for the supplied logon structure.
-                    using (var packageName = new LsaStringWrapper(Encoding.ASCII.GetString(Encoding.ASCII.GetBytes("Negotiate"))))
+                    using (var packageName = new LsaStringWrapper("Negotiate"))
                     {
                         statusCode = LsaLookupAuthenticationPackage(lsaHandle, ref packageName.LsaString, out authenticationPackage);
                         if (statusCode != WinStatusCodes.STATUS_SUCCESS)
@@ -46,7 +45,7 @@ namespace Fallback.Logon
                     }
 
                     // create a token source
-                    using (var originString = new LsaStringWrapper(Encoding.ASCII.GetString(Encoding.ASCII.GetBytes("AMA-Fallback"))))
+                    using (var originString = new LsaStringWrapper("AMA-Fallback"))
                     {
                         // do lsalogonuser
                         TOKEN_SOURCE tokSource = new TOKEN_SOURCE("AMA");
