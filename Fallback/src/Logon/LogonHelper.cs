@@ -49,7 +49,7 @@ namespace Fallback.Logon
                     {
                         // do lsalogonuser
                         TOKEN_SOURCE tokSource = new TOKEN_SOURCE("AMA");
-                        IntPtr tokenInfo = IntPtr.Zero;
+                        IntPtr token = IntPtr.Zero;
                         uint profileBufferLength = 0;
                         long logonId;
                         IntPtr profileBuffer = IntPtr.Zero;
@@ -69,11 +69,11 @@ namespace Fallback.Logon
                             ref tokSource, out profileBuffer,
                             out profileBufferLength,
                             out logonId,
-                            out tokenInfo,
+                            out token,
                             out quotas, out subStatus);
-                        if (tokenInfo != IntPtr.Zero)
+                        if (token != IntPtr.Zero)
                         {
-                            CloseHandle(tokenInfo);
+                            CloseHandle(token);
                         }
                         if (profileBuffer != IntPtr.Zero)
                         {
