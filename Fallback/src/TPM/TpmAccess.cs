@@ -155,7 +155,7 @@ namespace Fallback.TPM
             // The private blob is wrapped by the primary key, so it is only usable while the
             // primary from CreateEccPrimaryKey is loaded.
             var privateBlob = tpm.Create(primHandle, rsaSigningKeySensCreate, rsaPub, signingKeyLabelBytes, new PcrSelection[] { },
-                                         out publicKey, out var crThing, out var crHash, out var crTick);
+                                         out publicKey, out var creationData, out var creationHash, out var creationTicket);
 
             // get a handle to the created key so it can be used directly
             signingKeyHandle = tpm.Load(primHandle, privateBlob, publicKey);
