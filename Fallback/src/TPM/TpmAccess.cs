@@ -252,8 +252,8 @@ namespace Fallback.TPM
 
             // A null ticket is only accepted because the key is unrestricted.
             TkHashcheck valid = TpmHashCheck.Null();
-            ISignatureUnion s = tpm[keyAuth].Sign(signingKeyHandle, digest, new SchemeRsassa(algorithm), valid);
-            SignatureRsassa sig = s as SignatureRsassa;
+            ISignatureUnion signature = tpm[keyAuth].Sign(signingKeyHandle, digest, new SchemeRsassa(algorithm), valid);
+            SignatureRsassa sig = signature as SignatureRsassa;
             // Returns null if the TPM gives back a signature that is not RSASSA.
             return sig?.sig;
         }
