@@ -166,12 +166,12 @@ namespace Fallback.Logon
                 SIZE_OF_W_CHAR * (READER_NAME.Length + NULLBYTE_PLACEHOLDER);
         }
 
-        private void CalculateOverallLength(int upnLength, int domainLength, int pinLength, int cspDataLength)
+        private void CalculateOverallLength(int upnLength, int domainLength, int pinLength, int kspDataLength)
         {
             int combinedLength = upnLength + NULLBYTE_PLACEHOLDER + domainLength + NULLBYTE_PLACEHOLDER + pinLength + NULLBYTE_PLACEHOLDER;
             // Total bytes: the header, plus three strings with their terminators at 2 bytes per
             // char, plus the KSP block.
-            Length = Marshal.SizeOf(typeof(OSCalls.KERB_CERTIFICATE_LOGON)) + SIZE_OF_W_CHAR * combinedLength + cspDataLength;
+            Length = Marshal.SizeOf(typeof(OSCalls.KERB_CERTIFICATE_LOGON)) + SIZE_OF_W_CHAR * combinedLength + kspDataLength;
         }
         /// <summary>
         /// Example: with header size S and domain "CORP", upnOffset = S + (4 + 1) * 2 = S + 10.
