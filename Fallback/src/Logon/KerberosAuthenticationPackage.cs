@@ -75,7 +75,7 @@ namespace Fallback.Logon
                 OSCalls.KERB_SMARTCARD_KSP_INFO kerbSmartcardKspInfo = new OSCalls.KERB_SMARTCARD_KSP_INFO
                 {
                     KspInfoLen = (uint)kspDataLength,
-                    MessageType = NULLBYTE_PLACEHOLDER,
+                    MessageType = 1,
                     KeySpec = CERT_NCRYPT_KEY_SPEC,
                     CardNameOffset = 0,
                     ReaderNameOffset = (uint)CARD_NAME.Length + NULLBYTE_PLACEHOLDER
