@@ -11,4 +11,9 @@ namespace AMAP
 
         public delegate void ReceiveDelegate(AmaMessage message);
     }
+
+    /// <summary>
+    /// Raised for a packet that timed out.
+    /// </summary>
+    public delegate void PacketTimedOutEventHandler(object sender, PacketTimedOutEventArgs e);
 }
