@@ -31,7 +31,7 @@ namespace AMAP.Messages
         {
             var taggedValues = ToTaggedValues();
             // The inner command travels under tag 0, added after the subclass values.
-            taggedValues.AddByte(0, (byte)Command);
+            taggedValues.AddByte((byte)TagDictionary.Tag.Command, (byte)Command);
             var payload = taggedValues.ToByteArray();
             // Convert.ToUInt16 throws OverflowException if the payload exceeds 65535 bytes.
             var rawMessage = new RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))

@@ -42,14 +42,14 @@ namespace AMAP.Messages
             SequenceId = rawMessage.Header.SequenceId;
 
             // A leading 0xff byte marks the tagged format; anything else is the plain text format.
-            if (rawMessage.Payload[0] == 0xff)
+            if (rawMessage.Payload[0] == TaggedValueList.MARKER_BYTE)
             {
                 // Type length value error message
                 var values = new TaggedValueList();
                 values.ParseByteArray(rawMessage.Payload);
                 // Tag 23 holds the code and tag 24 the message text; both must be present.
-                Code = values.GetUtf8String(23);
-                Message = values.GetUtf8String(24);
+                Code = values.GetUtf8String(Tags.ErrorCode);
+                Message = values.GetUtf8String(Tags.ErrorMessage);
 
                 if (Code == null || Message == null)
                 {
@@ -69,8 +69,8 @@ namespace AMAP.Messages
             var sequenceIdToUse = referToOtherMessage ? SequenceIdToReferTo : SequenceId;
 
             var taggedValues = new TaggedValueList();
-            taggedValues.AddUtf8String(23, Code);
-            taggedValues.AddUtf8String(24, Message);
+            taggedValues.AddUtf8String(Tags.ErrorCode, Code);
+            taggedValues.AddUtf8String(Tags.ErrorMessage, Message);
 
             var payload = taggedValues.ToByteArray();
 
