@@ -34,9 +34,8 @@ namespace AMAP.Messages
             taggedValues.AddByte((byte)TagDictionary.Tag.Command, (byte)Command);
             var payload = taggedValues.ToByteArray();
             // Convert.ToUInt16 throws OverflowException if the payload exceeds 65535 bytes.
-            var rawMessage = new RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-            return rawMessage;
         }
 
         public abstract void FromTaggedValues(TaggedValueList taggedValues);

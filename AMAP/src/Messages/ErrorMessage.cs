@@ -75,8 +75,7 @@ namespace AMAP.Messages
             var payload = taggedValues.ToByteArray();
 
             // Always sent in the tagged format, never the plain text one.
-            var rawMessage = new RawMessage(sequenceIdToUse, (byte)Type, Convert.ToUInt16(payload.Length)) { Payload = payload };
-            return rawMessage;
+            return new RawMessage(sequenceIdToUse, (byte)Type, Convert.ToUInt16(payload.Length)) { Payload = payload };
         }
     }
 }

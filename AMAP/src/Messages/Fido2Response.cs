@@ -47,9 +47,8 @@ namespace AMAP.Messages
             values.AddBytes((byte)TagDictionary.Tag.NonceReqId, BitConverter.GetBytes(Nonce));
 
             var payload = values.ToByteArray();
-            var rawMessage = new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-            return rawMessage;
         }
     }
 }

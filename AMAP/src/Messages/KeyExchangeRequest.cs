@@ -25,9 +25,8 @@ namespace AMAP.Messages
         public override AMAP.Transport.RawMessage ToRawMessage()
         {
             var payload = Options.Encoding().GetBytes(PubKey);
-            var rawMessage = new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-            return rawMessage;
         }
     }
 }

@@ -42,10 +42,8 @@ namespace AMAP.Messages
         {
             var payload = Nonce + "|" + User + "|" + Password;
             var payloadBytes = Options.Encoding().GetBytes(payload);
-            var rawMessage =
-                new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payloadBytes.Length))
-                { Payload = payloadBytes };
-            return rawMessage;
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payloadBytes.Length))
+            { Payload = payloadBytes };
         }
     }
 }

@@ -40,10 +40,8 @@ namespace AMAP.Messages
         {
             var message = MachineName + "|" + Uuid;
             var messageBytes = Options.Encoding().GetBytes(message);
-            var rawMessage =
-                new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(messageBytes.Length))
-                { Payload = messageBytes };
-            return rawMessage;
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(messageBytes.Length))
+            { Payload = messageBytes };
         }
     }
 }

@@ -33,9 +33,8 @@ namespace AMAP.Messages
         public override AMAP.Transport.RawMessage ToRawMessage()
         {
             var payload = Encoding.ASCII.GetBytes(Nonce);
-            var rawMessage = new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-            return rawMessage;
         }
     }
 }

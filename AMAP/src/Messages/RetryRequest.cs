@@ -34,9 +34,8 @@ namespace AMAP.Messages
         {
             var payload = BitConverter.GetBytes(RetryStartingFromPacketNo);
             // Uses SequenceIdForRetry; SequenceId is never set by the constructor.
-            var rawMessage = new AMAP.Transport.RawMessage(SequenceIdForRetry, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new AMAP.Transport.RawMessage(SequenceIdForRetry, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-            return rawMessage;
         }
     }
 }

@@ -47,10 +47,8 @@ namespace AMAP.Messages
 
             var sequenceIdToUse = referToOtherMessage ? SequenceIdToReferTo : SequenceId;
 
-            var rawMessage = new AMAP.Transport.RawMessage(sequenceIdToUse, (byte)Type, Convert.ToUInt16(payload.Length))
+            return new AMAP.Transport.RawMessage(sequenceIdToUse, (byte)Type, Convert.ToUInt16(payload.Length))
             { Payload = payload };
-
-            return rawMessage;
         }
     }
 }

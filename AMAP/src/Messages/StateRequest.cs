@@ -20,8 +20,7 @@ namespace AMAP.Messages
 
         public override AMAP.Transport.RawMessage ToRawMessage()
         {
-            var rawMessage = new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(0));
-            return rawMessage;
+            return new AMAP.Transport.RawMessage(SequenceId, (byte)Type, Convert.ToUInt16(0));
         }
     }
 }

@@ -23,9 +23,7 @@ namespace AMAP.Messages
         public override RawMessage ToRawMessage()
         {
             // Payload length is zero because the request is only a header.
-            var raw = new RawMessage(this.SequenceId, (byte)this.Type, Convert.ToUInt16(0));
-
-            return raw;
+            return new RawMessage(this.SequenceId, (byte)this.Type, Convert.ToUInt16(0));
         }
     }
 }

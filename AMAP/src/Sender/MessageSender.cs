@@ -82,23 +82,20 @@ namespace AMAP.Sender
 
         private Packet GetFirstPacket(RawMessage message, byte[] payload)
         {
-            Packet packet = new Packet(message.Header.SequenceId, 0)
+            return new Packet(message.Header.SequenceId, 0)
             {
                 Type = (byte) message.Header.Type,
                 Length = (ushort) message.PayloadLength,
                 Payload = payload
             };
-            return packet;
         }
 
         private Packet GetPacket(byte sequenceId, ushort packetNo, byte[] payload)
         {
-            Packet packet = new Packet(sequenceId, packetNo)
+            return new Packet(sequenceId, packetNo)
             {
                 Payload = payload
             };
-
-            return packet;
         }
     }
 }
