@@ -9,7 +9,7 @@ namespace AMAP.Messages
     {
         public MovedRequest()
         {
-            SequenceId = GetUniqueSequenceId(); ;
+            SequenceId = GetUniqueSequenceId();
             Type = AmaMessageType.MovedRequest;
         }
 
