@@ -40,19 +40,19 @@ namespace AMAP.Transport
         {
             int headerLength = PacketNo == 0 ? Options.HEADER_FIRST_PACKET : Options.HEADER_PACKET;
             byte[] bytes = new byte[headerLength + payload.Length];
-            int bitPosition = 0;
-            bytes[bitPosition++] = SequenceId;
-            bytes[bitPosition++] = GetByteFromBitValue(PacketNo, 0);
-            bytes[bitPosition++] = GetByteFromBitValue(PacketNo, 1);
+            int position = 0;
+            bytes[position++] = SequenceId;
+            bytes[position++] = GetByteFromBitValue(PacketNo, 0);
+            bytes[position++] = GetByteFromBitValue(PacketNo, 1);
 
             if (PacketNo == 0)
             {
-                bytes[bitPosition++] = Type;
-                bytes[bitPosition++] = GetByteFromBitValue(Length, 0);
-                bytes[bitPosition++] = GetByteFromBitValue(Length, 1);
+                bytes[position++] = Type;
+                bytes[position++] = GetByteFromBitValue(Length, 0);
+                bytes[position++] = GetByteFromBitValue(Length, 1);
             }
 
-            Buffer.BlockCopy(payload, 0, bytes, bitPosition, payload.Length);
+            Buffer.BlockCopy(payload, 0, bytes, position, payload.Length);
             return bytes;
         }
 
