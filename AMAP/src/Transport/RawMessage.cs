@@ -56,8 +56,7 @@ namespace AMAP.Transport
             AmaMessageType.UpnResponse
         };
 
-        private readonly System.Collections.Generic.List<Packet> receivedPackets =
-            new System.Collections.Generic.List<Packet>();
+        private readonly List<Packet> receivedPackets = new List<Packet>();
 
         public byte[] Payload { get; set; } = new Byte[0];
 
