@@ -123,7 +123,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                         await SendStateMessageAsync(AmaState.DEVICE_MOVED);
                         LoginStateHolder.State = LoginState.NOT_LOGGED_IN;
                         WorkstationLockHandler.GetInstance().LockWorkStation();
-                    }else if((int)((StateMessage)message).State == 153)
+                    }else if(((StateMessage)message).State == AmaState.Disconnect)
                     {
                         // Marking the device disconnected first makes later sends on this instance
                         // return early instead of writing to the connection that Dispose is about
