@@ -294,16 +294,16 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
 
             // indicates to use cached session pin from pin window
-            SessionPinCacheItem sessionPinCache = null;
+            SessionPinCacheItem sessionPinCacheItem = null;
             if (dataArray.Length > 3)
             {
                 string sessionPin = dataArray[3];
 
-                sessionPinCache = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
-                CheckIfProcessIsWhitelisted(sessionPinCache);
+                sessionPinCacheItem = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
+                CheckIfProcessIsWhitelisted(sessionPinCacheItem);
 
-                signMessage.ProcessName = sessionPinCache.ProcessName;
-                signMessage.PinNeeded = sessionPinCache.VerificationNeeded;
+                signMessage.ProcessName = sessionPinCacheItem.ProcessName;
+                signMessage.PinNeeded = sessionPinCacheItem.VerificationNeeded;
             }
 
             CancellationTokenSource getSignatureCancellationTokenSource = new CancellationTokenSource(timeout);
@@ -319,9 +319,9 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
 
             // lower to next pin request if cached, once the phone has signed
-            if (sessionPinCache != null)
+            if (sessionPinCacheItem != null)
             {
-                sessionPinCache.VerificationNeeded = false;
+                sessionPinCacheItem.VerificationNeeded = false;
             }
 
             Log.Info($"{this}: Received signature.");
