@@ -557,16 +557,16 @@ namespace IXNOLIO.AMA.DeviceService.Device
             string certName;
             // The request is built from the TLV data first, then its process name and PIN
             // requirement are replaced with the session PIN cache values.
-            KeyImportRequest certImportRequest = CreateKeyImportRequest(data, out certName);
+            KeyImportRequest keyImportRequest = CreateKeyImportRequest(data, out certName);
 
             SessionPinCacheItem sessionPinCacheItem = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
-            certImportRequest.ProcessName = sessionPinCacheItem.ProcessName;
-            certImportRequest.PinNeeded = sessionPinCacheItem.VerificationNeeded;
+            keyImportRequest.ProcessName = sessionPinCacheItem.ProcessName;
+            keyImportRequest.PinNeeded = sessionPinCacheItem.VerificationNeeded;
 
             CancellationTokenSource source = new CancellationTokenSource(30000);
             try
             {
-                AmaMessage response = await AmapClient.SendWaitingForResponseAsync(certImportRequest, source.Token);
+                AmaMessage response = await AmapClient.SendWaitingForResponseAsync(keyImportRequest, source.Token);
 
                 if(response is ErrorMessage errorResponse)
                 {
@@ -595,7 +595,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
             finally
             {
-                userNotifications.HideAuthenticationRequiredMessage(certImportRequest.SequenceId);
+                userNotifications.HideAuthenticationRequiredMessage(keyImportRequest.SequenceId);
             }
         }
 
@@ -1067,13 +1067,13 @@ namespace IXNOLIO.AMA.DeviceService.Device
             string upn = data.GetUtf8String(TLVs.UPN);
             bool pinNeeded = data.GetUtf8String(TLVs.PIN_NEEDED) == "1";
 
-            KeyImportRequest certImportRequest = new KeyImportRequest
+            KeyImportRequest keyImportRequest = new KeyImportRequest
             {
                 CertName = certName, Upn = upn, WrappedKey = wrappedKey, KeySpec = keyspec, RsaModulus = rsaModulus, EccPublicKey = eccPublicKey, RsaExponent = rsaExponent,
                 ProcessName = processName, PinNeeded = pinNeeded
             };
 
-            return certImportRequest;
+            return keyImportRequest;
         }
 
         /// <summary>
