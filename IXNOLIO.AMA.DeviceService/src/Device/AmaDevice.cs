@@ -374,7 +374,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                 sessionPinCacheItem.VerificationNeeded = false;
 
                 Log.Info($"{this}: Received signature.");
-                return ((SignatureResponseWithTaggedValues)response).Signature;
+                return signResponse.Signature;
             }
             catch (OperationCanceledException)
             {
@@ -754,7 +754,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                 }
 
                 Log.Info($"{this}: FIDO2 operation completed.");
-                return ((Fido2Response)response).Fido2Payload;
+                return fido2Response.Fido2Payload;
             }
             catch (OperationCanceledException)
             {
