@@ -876,10 +876,10 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
 
                 // Records whether this is a first exchange or a renewal, which decides the systray
                 // text sent by ShowQrCode.
-                IKeyStore cc = KeyStore.GetKeyStore(connection.DeviceId);
-                if (cc != null)
+                IKeyStore keyStore = KeyStore.GetKeyStore(connection.DeviceId);
+                if (keyStore != null)
                 {
-                    this.initialKeyExchange = cc.IsInitialKeyExchange();
+                    this.initialKeyExchange = keyStore.IsInitialKeyExchange();
                 }
 
                 bool keysExchanged = await device.DoKeyExchangeIfNecessary();
