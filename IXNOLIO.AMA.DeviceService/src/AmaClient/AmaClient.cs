@@ -701,7 +701,7 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
 
         internal void OnLoginProcessTimeout(object sender, EventArgs e)
         {
-            Log.Warn($"Login did not finish within {60} seconds, will change the loginInProgress-flag to false");
+            Log.Warn($"Login did not finish within {Options.TIMEOUT_LOGIN_PROCESS} seconds, will change the loginInProgress-flag to false");
             LoginStateHolder.State = LoginState.NotLoggedIn;
             this.LoginProcessTimeout?.Stop();
         }
