@@ -14,7 +14,7 @@ namespace IXNOLIO.AMA.DeviceService
         private static readonly Logger RssiLog = LogManager.GetLogger("RSSIValues");
         private static Mutex signalQueueMutex = new Mutex();
         private readonly bool shouldLog;
-        private readonly Queue<double> signalQueue = new Queue<double>(7);
+        private readonly Queue<double> signalQueue = new Queue<double>(Options.LENGTH_OF_DENOISE_QUEUE);
         private bool waitingForInitialRssiValues = true;
         private double initialRssi;
         private double lastDenoisedRssi;
@@ -46,7 +46,7 @@ namespace IXNOLIO.AMA.DeviceService
             }
 
             initialRssiValues.Clear();
-            while (initialRssiValues.Count < 10)
+            while (initialRssiValues.Count < Options.NUMBER_OF_INITIAL_RSSI_VALUES)
             {
                 CalculateBaseRssi(lastDenoisedRssi);
             }
@@ -90,21 +90,21 @@ namespace IXNOLIO.AMA.DeviceService
 
         private void CalculateBaseRssi(double signalStrength)
         {
-            if (initialRssiValues.Count < 10)
+            if (initialRssiValues.Count < Options.NUMBER_OF_INITIAL_RSSI_VALUES)
             {
                 initialRssiValues.Add(signalStrength);
                 DenoiseSignal(signalStrength);
             }
             else
             {
-                int removeFromList = Convert.ToInt32(Math.Round(10 * 0.3));
+                int removeFromList = Convert.ToInt32(Math.Round(Options.NUMBER_OF_INITIAL_RSSI_VALUES * 0.3));
                 initialRssiValues.Sort();
-                initialRssiValues.RemoveRange(10 - removeFromList, removeFromList);
+                initialRssiValues.RemoveRange(Options.NUMBER_OF_INITIAL_RSSI_VALUES - removeFromList, removeFromList);
                 initialRssiValues.RemoveRange(0, removeFromList);
                 initialRssi = initialRssiValues.Average();
 
                 // set threshold in percent.
-                double rssiDropPercentage = 10.0;
+                double rssiDropPercentage = Options.PERCENTAGE_THRESHOLD;
                 try
                 {
                     rssiDropPercentage = Int32.Parse(System.Configuration.ConfigurationManager.AppSettings["rssiDropPercentage"]);
@@ -123,7 +123,7 @@ namespace IXNOLIO.AMA.DeviceService
         {
             signalQueueMutex.WaitOne();
             signalQueue.Enqueue(signalStrength);
-            while (signalQueue.Count < 7)
+            while (signalQueue.Count < Options.LENGTH_OF_DENOISE_QUEUE)
             {
                 signalQueue.Enqueue(signalStrength);
             }
@@ -134,7 +134,7 @@ namespace IXNOLIO.AMA.DeviceService
 
             var queuedValues = signalQueue.ToArray();
             SignalFilter signalFilter = new SignalFilter();
-            var filteredQueue = signalFilter.MovingAverageFilter(queuedValues, 7);
+            var filteredQueue = signalFilter.MovingAverageFilter(queuedValues, Options.LENGTH_OF_DENOISE_QUEUE);
             var averageValue = filteredQueue.Average();
 
             if (shouldLog)
