@@ -538,16 +538,16 @@ namespace IXNOLIO.AMA.DeviceService
             // Registered before anything else, so exceptions during startup also reach the
             // persist-and-exit handler.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-            var ver = System.Reflection.Assembly.GetExecutingAssembly();
-            var fileInfo = new FileInfo(ver.Location);
+            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            var fileInfo = new FileInfo(assembly.Location);
             Log.Info(string.Empty);
             Log.Info(string.Empty);
             Log.Info("==========================================================================");
             Log.Info("AirID VIRTUAL W10 BLE Service");
-            Log.Info("Version " + ver.GetName().Version);
+            Log.Info("Version " + assembly.GetName().Version);
             Log.Info("Last-Modified " + fileInfo.LastWriteTime);
             Log.Info("==========================================================================");
-            GlobalDiagnosticsContext.Set("version", ver.GetName().Version);
+            GlobalDiagnosticsContext.Set("version", assembly.GetName().Version);
             GlobalDiagnosticsContext.Set("lastmodified", fileInfo.LastWriteTime);
 
             // Starts as Undefined. If it is still Undefined near the end of startup, the
