@@ -400,23 +400,23 @@ namespace IXNOLIO.AMA.DeviceService
         /// </summary>
         internal async Task SystrayServiceCallback(IPipeStreamWrapper pipeStream, string callingProcessName)
         {
-            var items = System.Text.Encoding.UTF8.GetString(pipeStream.ReadAll());
+            var command = System.Text.Encoding.UTF8.GetString(pipeStream.ReadAll());
 
-            Log.Debug("got command from systray app: " + items);
+            Log.Debug("got command from systray app: " + command);
 
-            if (items.StartsWith("entrust"))
+            if (command.StartsWith("entrust"))
             {
-                var response = EntrustSettingsHelper.ProcessCommand(items);
+                var response = EntrustSettingsHelper.ProcessCommand(command);
                 pipeStream.Write(Encoding.UTF8.GetBytes(response));
             }
-            else if (items == "getDeviceId")
+            else if (command == "getDeviceId")
             {
                 var deviceId = this.AmaClient.PairedDevice?.Connection?.SystemDeviceId;
                 Log.Debug("deviceId is " + deviceId);
                 // Writes the literal text "null" when no device id is known.
                 pipeStream.Write(Encoding.UTF8.GetBytes(deviceId ?? "null"));
             }
-            else if (items == "forceCertSync")
+            else if (command == "forceCertSync")
             {
                 // Checked in this order: a missing paired device is reported before a missing UPN.
                 if (this.AmaClient.PairedDevice == null)
@@ -447,7 +447,7 @@ namespace IXNOLIO.AMA.DeviceService
                     pipeStream.Write(Encoding.UTF8.GetBytes("Connection failed. Please verify that your smartphone is connected to your PC!"));
                 }
             }
-            else if (items == "scanForDevice")
+            else if (command == "scanForDevice")
             {
                 Log.Debug("Received command to set myself visible.");
                 await this.MakeVisible();
