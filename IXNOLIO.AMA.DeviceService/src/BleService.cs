@@ -360,19 +360,19 @@ namespace IXNOLIO.AMA.DeviceService
                 // For example, 8 characters from a 91-symbol alphabet give 91^8, about 4.7e15,
                 // possible PINs.
                 byte[] pin = new byte[8];
-                byte[] tmp = new byte[1];
+                byte[] randomByte = new byte[1];
                 // Rejection sampling. Out-of-range bytes are discarded rather than folded by
                 // modulo, so all 91 allowed values are equally likely. That costs about 256/91 ≈
                 // 2.8 random bytes per character, or about 22.5 per PIN.
                 for (int i = 0; i < pin.Length;)
                 {
-                    rng.GetBytes(tmp);
-                    char c = (char)tmp[0];
+                    rng.GetBytes(randomByte);
+                    char c = (char)randomByte[0];
                     // Keeps codes 33–123 ('!' to '{'), so space, '|', '}', '~' and DEL never
                     // appear.
                     if ((c > 32) && (c < 124))
                     {
-                        pin[i] = tmp[0];
+                        pin[i] = randomByte[0];
                         i++;
                     }
                 }
