@@ -108,8 +108,8 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Server
             var pipeSecurity = new PipeSecurity();
 
             // Allow LocalSystem full control of the pipe
-            var sidLocalService = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
-            var lsRule = new PipeAccessRule(sidLocalService, PipeAccessRights.FullControl, AccessControlType.Allow);
+            var sidLocalSystem = new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null);
+            var lsRule = new PipeAccessRule(sidLocalSystem, PipeAccessRights.FullControl, AccessControlType.Allow);
 
             var sidUsers = new SecurityIdentifier(WellKnownSidType.AuthenticatedUserSid, null);
             // UserFullAccess gives full control to authenticated users; otherwise they get read
