@@ -164,14 +164,14 @@ namespace IXNOLIO.AMA.DeviceService.IPC.Server
             }
 
             // The value name has to match SECRET_KEY_KEY exactly, or ReadKey finds no secret.
-            var hashedByteKey = ipcKey.GetValue(SECRET_KEY_KEY) as string;
-            if (string.IsNullOrEmpty(hashedByteKey))
+            var base64Key = ipcKey.GetValue(SECRET_KEY_KEY) as string;
+            if (string.IsNullOrEmpty(base64Key))
             {
                 Log.Error("No secret available!");
                 return new byte[0];
             }
 
-            return Convert.FromBase64String(hashedByteKey);
+            return Convert.FromBase64String(base64Key);
         }
     }
 }
