@@ -360,19 +360,19 @@ namespace IXNOLIO.AMA.DeviceService
                 // For example, 8 characters from a 91-symbol alphabet give 91^8, about 4.7e15,
                 // possible PINs.
                 byte[] pin = new byte[8];
-                byte[] tmp = new byte[1];
+                byte[] randomByte = new byte[1];
                 // Rejection sampling. Out-of-range bytes are discarded rather than folded by
                 // modulo, so all 91 allowed values are equally likely. That costs about 256/91 ≈
                 // 2.8 random bytes per character, or about 22.5 per PIN.
                 for (int i = 0; i < pin.Length;)
                 {
-                    rng.GetBytes(tmp);
-                    char c = (char)tmp[0];
+                    rng.GetBytes(randomByte);
+                    char c = (char)randomByte[0];
                     // Keeps codes 33–123 ('!' to '{'), so space, '|', '}', '~' and DEL never
                     // appear.
                     if ((c > 32) && (c < 124))
                     {
-                        pin[i] = tmp[0];
+                        pin[i] = randomByte[0];
                         i++;
                     }
                 }
@@ -400,23 +400,23 @@ namespace IXNOLIO.AMA.DeviceService
         /// </summary>
         internal async Task SystrayServiceCallback(IPipeStreamWrapper pipeStream, string callingProcessName)
         {
-            var items = System.Text.Encoding.UTF8.GetString(pipeStream.ReadAll());
+            var command = System.Text.Encoding.UTF8.GetString(pipeStream.ReadAll());
 
-            Log.Debug("got command from systray app: " + items);
+            Log.Debug("got command from systray app: " + command);
 
-            if (items.StartsWith("entrust"))
+            if (command.StartsWith("entrust"))
             {
-                var response = EntrustSettingsHelper.ProcessCommand(items);
+                var response = EntrustSettingsHelper.ProcessCommand(command);
                 pipeStream.Write(Encoding.UTF8.GetBytes(response));
             }
-            else if (items == "getDeviceId")
+            else if (command == "getDeviceId")
             {
                 var deviceId = this.AmaClient.PairedDevice?.Connection?.SystemDeviceId;
                 Log.Debug("deviceId is " + deviceId);
                 // Writes the literal text "null" when no device id is known.
                 pipeStream.Write(Encoding.UTF8.GetBytes(deviceId ?? "null"));
             }
-            else if (items == "forceCertSync")
+            else if (command == "forceCertSync")
             {
                 // Checked in this order: a missing paired device is reported before a missing UPN.
                 if (this.AmaClient.PairedDevice == null)
@@ -447,7 +447,7 @@ namespace IXNOLIO.AMA.DeviceService
                     pipeStream.Write(Encoding.UTF8.GetBytes("Connection failed. Please verify that your smartphone is connected to your PC!"));
                 }
             }
-            else if (items == "scanForDevice")
+            else if (command == "scanForDevice")
             {
                 Log.Debug("Received command to set myself visible.");
                 await this.MakeVisible();
@@ -538,16 +538,16 @@ namespace IXNOLIO.AMA.DeviceService
             // Registered before anything else, so exceptions during startup also reach the
             // persist-and-exit handler.
             AppDomain.CurrentDomain.UnhandledException += CurrentDomain_UnhandledException;
-            var ver = System.Reflection.Assembly.GetExecutingAssembly();
-            var fileInfo = new FileInfo(ver.Location);
+            var assembly = System.Reflection.Assembly.GetExecutingAssembly();
+            var fileInfo = new FileInfo(assembly.Location);
             Log.Info(string.Empty);
             Log.Info(string.Empty);
             Log.Info("==========================================================================");
             Log.Info("AirID VIRTUAL W10 BLE Service");
-            Log.Info("Version " + ver.GetName().Version);
+            Log.Info("Version " + assembly.GetName().Version);
             Log.Info("Last-Modified " + fileInfo.LastWriteTime);
             Log.Info("==========================================================================");
-            GlobalDiagnosticsContext.Set("version", ver.GetName().Version);
+            GlobalDiagnosticsContext.Set("version", assembly.GetName().Version);
             GlobalDiagnosticsContext.Set("lastmodified", fileInfo.LastWriteTime);
 
             // Starts as Undefined. If it is still Undefined near the end of startup, the

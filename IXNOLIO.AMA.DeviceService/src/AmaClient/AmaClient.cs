@@ -701,7 +701,7 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
 
         internal void OnLoginProcessTimeout(object sender, EventArgs e)
         {
-            Log.Warn($"Login did not finish within {60} seconds, will change the loginInProgress-flag to false");
+            Log.Warn($"Login did not finish within {Options.TIMEOUT_LOGIN_PROCESS} seconds, will change the loginInProgress-flag to false");
             LoginStateHolder.State = LoginState.NotLoggedIn;
             this.LoginProcessTimeout?.Stop();
         }
@@ -876,10 +876,10 @@ namespace IXNOLIO.AMA.DeviceService.AmaClient
 
                 // Records whether this is a first exchange or a renewal, which decides the systray
                 // text sent by ShowQrCode.
-                IKeyStore cc = KeyStore.GetKeyStore(connection.DeviceId);
-                if (cc != null)
+                IKeyStore keyStore = KeyStore.GetKeyStore(connection.DeviceId);
+                if (keyStore != null)
                 {
-                    this.initialKeyExchange = cc.IsInitialKeyExchange();
+                    this.initialKeyExchange = keyStore.IsInitialKeyExchange();
                 }
 
                 bool keysExchanged = await device.DoKeyExchangeIfNecessary();

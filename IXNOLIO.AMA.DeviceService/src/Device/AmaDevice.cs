@@ -123,7 +123,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                         await SendStateMessageAsync(AmaState.DEVICE_MOVED);
                         LoginStateHolder.State = LoginState.NOT_LOGGED_IN;
                         WorkstationLockHandler.GetInstance().LockWorkStation();
-                    }else if((int)((StateMessage)message).State == 153)
+                    }else if(((StateMessage)message).State == AmaState.Disconnect)
                     {
                         // Marking the device disconnected first makes later sends on this instance
                         // return early instead of writing to the connection that Dispose is about
@@ -294,16 +294,16 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
 
             // indicates to use cached session pin from pin window
-            SessionPinCacheItem sessionPinCache = null;
+            SessionPinCacheItem sessionPinCacheItem = null;
             if (dataArray.Length > 3)
             {
                 string sessionPin = dataArray[3];
 
-                sessionPinCache = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
-                CheckIfProcessIsWhitelisted(sessionPinCache);
+                sessionPinCacheItem = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
+                CheckIfProcessIsWhitelisted(sessionPinCacheItem);
 
-                signMessage.ProcessName = sessionPinCache.ProcessName;
-                signMessage.PinNeeded = sessionPinCache.VerificationNeeded;
+                signMessage.ProcessName = sessionPinCacheItem.ProcessName;
+                signMessage.PinNeeded = sessionPinCacheItem.VerificationNeeded;
             }
 
             CancellationTokenSource getSignatureCancellationTokenSource = new CancellationTokenSource(timeout);
@@ -319,9 +319,9 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
 
             // lower to next pin request if cached, once the phone has signed
-            if (sessionPinCache != null)
+            if (sessionPinCacheItem != null)
             {
-                sessionPinCache.VerificationNeeded = false;
+                sessionPinCacheItem.VerificationNeeded = false;
             }
 
             Log.Info($"{this}: Received signature.");
@@ -374,7 +374,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                 sessionPinCacheItem.VerificationNeeded = false;
 
                 Log.Info($"{this}: Received signature.");
-                return ((SignatureResponseWithTaggedValues)response).Signature;
+                return signResponse.Signature;
             }
             catch (OperationCanceledException)
             {
@@ -557,16 +557,16 @@ namespace IXNOLIO.AMA.DeviceService.Device
             string certName;
             // The request is built from the TLV data first, then its process name and PIN
             // requirement are replaced with the session PIN cache values.
-            KeyImportRequest certImportRequest = CreateKeyImportRequest(data, out certName);
+            KeyImportRequest keyImportRequest = CreateKeyImportRequest(data, out certName);
 
             SessionPinCacheItem sessionPinCacheItem = GetOrCreateSessionPinCacheItem(sessionPin, callingProcessName);
-            certImportRequest.ProcessName = sessionPinCacheItem.ProcessName;
-            certImportRequest.PinNeeded = sessionPinCacheItem.VerificationNeeded;
+            keyImportRequest.ProcessName = sessionPinCacheItem.ProcessName;
+            keyImportRequest.PinNeeded = sessionPinCacheItem.VerificationNeeded;
 
             CancellationTokenSource source = new CancellationTokenSource(30000);
             try
             {
-                AmaMessage response = await AmapClient.SendWaitingForResponseAsync(certImportRequest, source.Token);
+                AmaMessage response = await AmapClient.SendWaitingForResponseAsync(keyImportRequest, source.Token);
 
                 if(response is ErrorMessage errorResponse)
                 {
@@ -595,7 +595,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
             }
             finally
             {
-                userNotifications.HideAuthenticationRequiredMessage(certImportRequest.SequenceId);
+                userNotifications.HideAuthenticationRequiredMessage(keyImportRequest.SequenceId);
             }
         }
 
@@ -754,7 +754,7 @@ namespace IXNOLIO.AMA.DeviceService.Device
                 }
 
                 Log.Info($"{this}: FIDO2 operation completed.");
-                return ((Fido2Response)response).Fido2Payload;
+                return fido2Response.Fido2Payload;
             }
             catch (OperationCanceledException)
             {
@@ -1067,13 +1067,13 @@ namespace IXNOLIO.AMA.DeviceService.Device
             string upn = data.GetUtf8String(TLVs.UPN);
             bool pinNeeded = data.GetUtf8String(TLVs.PIN_NEEDED) == "1";
 
-            KeyImportRequest certImportRequest = new KeyImportRequest
+            KeyImportRequest keyImportRequest = new KeyImportRequest
             {
                 CertName = certName, Upn = upn, WrappedKey = wrappedKey, KeySpec = keyspec, RsaModulus = rsaModulus, EccPublicKey = eccPublicKey, RsaExponent = rsaExponent,
                 ProcessName = processName, PinNeeded = pinNeeded
             };
 
-            return certImportRequest;
+            return keyImportRequest;
         }
 
         /// <summary>
