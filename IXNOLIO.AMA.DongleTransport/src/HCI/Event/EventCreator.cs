@@ -12,17 +12,17 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
         /// </summary>
         public static IHciEvent CreateEvent(ushort classCode, ushort methodCode, byte[] data)
         {
-            HciEvent response = null;
+            HciEvent hciEvent = null;
             switch (classCode)
             {
                 case 0x03:
                     if (methodCode == 0)
                     {
-                        response = CreateConnectionEvent(data);
+                        hciEvent = CreateConnectionEvent(data);
                     }
                     else if (methodCode == 4)
                     {
-                        response = CreateDisconnectedEvent(data);
+                        hciEvent = CreateDisconnectedEvent(data);
                     }
                     break;
                 case 0x06:
@@ -31,8 +31,8 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                     ulong address = BitConverter.ToUInt64(Enumerable.ToArray(Enumerable.Concat(data.SubArray(2, 6), new byte[2])), 0);
                     // Byte 0 is the RSSI and byte 1 the packet type; the full raw packet is kept
                     // as event data.
-                    response = new ScanResponseEvent { Rssi = data[0], BluetoothAddress = address, PacketType = (AdvPacketType)data[1]};
-                    response.SetData(data);
+                    hciEvent = new ScanResponseEvent { Rssi = data[0], BluetoothAddress = address, PacketType = (AdvPacketType)data[1]};
+                    hciEvent.SetData(data);
                     break;
                 case 0x04:
                     if (methodCode == 4)
@@ -41,31 +41,31 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                         // values yield null.
                         if (data[3] == 0x10)
                         {
-                            response = CreateInformationFound(data);
+                            hciEvent = CreateInformationFound(data);
                         }
                     }
                     else if (methodCode == 1)
                     {
-                        response = CreateProcedureCompleted(data);
+                        hciEvent = CreateProcedureCompleted(data);
                     }
                     else if (methodCode == 5)
                     {
-                        response = CreateAttributeValue(data);
+                        hciEvent = CreateAttributeValue(data);
                     }
                     else if (methodCode == 2)
                     {
-                        response = CreateGroupFound(data);
+                        hciEvent = CreateGroupFound(data);
                     }
                     break;
                 case 0x00:
                     if (methodCode == 0)
                     {
-                        response = CreateSystemBootEvent(data);
+                        hciEvent = CreateSystemBootEvent(data);
                     }
                     break;
             }
-            response?.SetMethodCode(methodCode);
-            return response;
+            hciEvent?.SetMethodCode(methodCode);
+            return hciEvent;
         }
 
         private static DisconnectedEvent CreateDisconnectedEvent(byte[] data)
@@ -75,13 +75,13 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             // Reason is the two bytes after the handle, little-endian.
             ushort reason = BitConverter.ToUInt16(new []{ByteDataUtils.ReadSinglebyte(data, ref position), ByteDataUtils.ReadSinglebyte(data, ref position)}, 0);
 
-            DisconnectedEvent scanResponse = new DisconnectedEvent
+            DisconnectedEvent disconnectedEvent = new DisconnectedEvent
             {
                 ConnectionHandle = connectionHandle,
                 Reason = reason,
             };
 
-            return scanResponse;
+            return disconnectedEvent;
         }
 
         private static ConnectionEvent CreateConnectionEvent(byte[] data)
@@ -101,7 +101,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             ushort slaveLatency = BitConverter.ToUInt16(slaveLatencyBytes, 0);
             var bonding = ByteDataUtils.ReadSinglebyte(data, ref position);
 
-            ConnectionEvent scanResponse = new ConnectionEvent
+            ConnectionEvent connectionEvent = new ConnectionEvent
             {
                 ConnectionHandle = connectionHandle,
                 Flags = flags,
@@ -113,8 +113,8 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                 Bonding = bonding,
             };
             // Any bytes after the bonding byte are kept as event data.
-            scanResponse.SetData(ExtractValueData(data, position));
-            return scanResponse;
+            connectionEvent.SetData(ExtractValueData(data, position));
+            return connectionEvent;
         }
 
         private static ProcedureCompleted CreateProcedureCompleted(byte[] data)
@@ -123,14 +123,14 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             var connectionHandle = ByteDataUtils.ReadSinglebyte(data, ref position);
             ushort status = BitConverter.ToUInt16(new []{ByteDataUtils.ReadSinglebyte(data, ref position), ByteDataUtils.ReadSinglebyte(data, ref position)}, 0);
 
-            ProcedureCompleted scanResponse = new ProcedureCompleted
+            ProcedureCompleted procedureCompleted = new ProcedureCompleted
             {
                 ConnectionHandle = connectionHandle,
                 Status = status,
                 Successful = status == 0
             };
 
-            return scanResponse;
+            return procedureCompleted;
         }
 
         private static AttributeValue CreateAttributeValue(byte[] data)
@@ -139,7 +139,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             var connectionHandle = ByteDataUtils.ReadSinglebyte(data, ref position);
             ushort attributeHandle = BitConverter.ToUInt16(new []{ByteDataUtils.ReadSinglebyte(data, ref position), ByteDataUtils.ReadSinglebyte(data, ref position)}, 0);
 
-            AttributeValue scanResponse = new AttributeValue()
+            AttributeValue attributeValue = new AttributeValue()
             {
                 ConnectionHandle = connectionHandle,
                 AttributeHandle = attributeHandle,
@@ -149,10 +149,10 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             // Every type carries a length byte before the payload, reads as well as notifications
             // and indications.
             ushort payloadLength = ByteDataUtils.ReadSinglebyte(data, ref position);
-            scanResponse.PayloadLength = payloadLength;
-            scanResponse.Payload = ExtractValueData(data, position);
+            attributeValue.PayloadLength = payloadLength;
+            attributeValue.Payload = ExtractValueData(data, position);
 
-            return scanResponse;
+            return attributeValue;
         }
 
         private static GroupFoundEvent CreateGroupFound(byte[] data)
@@ -164,13 +164,13 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             var serviceUuid = ExtractValueData(data, 6);
             Array.Reverse(serviceUuid);
 
-            GroupFoundEvent scanResponse = new GroupFoundEvent()
+            GroupFoundEvent groupFound = new GroupFoundEvent()
             {
                 ConnectionHandle = connectionHandle,
                 ServiceUuid = serviceUuid.ToHex(),
             };
 
-            return scanResponse;
+            return groupFound;
         }
 
         private static InformationFound CreateInformationFound(byte[] data)
@@ -183,14 +183,14 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
             position += 1;
             string uuid = ExtractValueData(data, position).ToHex();
 
-            InformationFound scanResponse = new InformationFound()
+            InformationFound informationFound = new InformationFound()
             {
                 ConnectionHandle = connectionHandle,
                 CharacteristicHandle = characteristichandle,
                 UUID = uuid
             };
 
-            return scanResponse;
+            return informationFound;
         }
 
         private static SystemBootEvent CreateSystemBootEvent(byte[] data)

@@ -40,12 +40,12 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Response
             // little-endian hosts. Input shorter than 3 bytes cannot be read.
             ushort result = BitConverter.ToUInt16(new []{ByteDataUtils.ReadSinglebyte(data, ref position), ByteDataUtils.ReadSinglebyte(data, ref position)}, 0);
 
-            ConnectionResponse scanResponse = new ConnectionResponse
+            ConnectionResponse connectionResponse = new ConnectionResponse
             {
                 ConnectionHandle = connectionHandle,
                 Result = result
             };
-            return scanResponse;
+            return connectionResponse;
         }
 
         private static WriteAttributeResponse CreateWriteAttributeResponse(byte[] data)
@@ -56,12 +56,12 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Response
             // result.
             ushort result = BitConverter.ToUInt16(new[] { ByteDataUtils.ReadSinglebyte(data, ref position), ByteDataUtils.ReadSinglebyte(data, ref position) }, 0);
 
-            WriteAttributeResponse scanResponse = new WriteAttributeResponse
+            WriteAttributeResponse writeAttributeResponse = new WriteAttributeResponse
             {
                 ConnectionHandle = connectionHandle,
                 Result = result
             };
-            return scanResponse;
+            return writeAttributeResponse;
         }
     }
 }
