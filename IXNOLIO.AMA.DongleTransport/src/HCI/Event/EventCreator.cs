@@ -28,7 +28,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                 case 0x06:
                     // Bytes 2 to 7 are the six-byte address, padded with two zero bytes to 8 and
                     // read as a little-endian ulong.
-                    ulong address = BitConverter.ToUInt64(Enumerable.ToArray(Enumerable.Concat(data.SubArray(2, 6), new byte[2])), 0);
+                    ulong address = BitConverter.ToUInt64(data.SubArray(2, 6).Concat(new byte[2]).ToArray(), 0);
                     // Byte 0 is the RSSI and byte 1 the packet type; the full raw packet is kept
                     // as event data.
                     hciEvent = new ScanResponseEvent { Rssi = data[0], BluetoothAddress = address, PacketType = (AdvPacketType)data[1]};
@@ -195,8 +195,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
 
         private static SystemBootEvent CreateSystemBootEvent(byte[] data)
         {
-            SystemBootEvent bootEvent = new SystemBootEvent();
-            return bootEvent;
+            return new SystemBootEvent();
         }
 
         /// <summary>
