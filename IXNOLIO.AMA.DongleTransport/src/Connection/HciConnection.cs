@@ -119,8 +119,7 @@ namespace IXNOLIO.AMA.DongleTransport.Connection
                 ComDataService.SendCommand(disconnectCommand);
                 // Completed by HandleConnectionEvent once a DisconnectedEvent with this connection
                 // handle arrives; after 2000 ms a TimeoutException is thrown.
-                var result = await DisconnectionTaskCompletionSource.Task.TimeoutAfter(2000);
-                return result;
+                return await DisconnectionTaskCompletionSource.Task.TimeoutAfter(2000);
             }
             catch (TimeoutException)
             {

@@ -45,8 +45,7 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
             // A timeout throws here; the unsubscribe below runs all the same.
             try
             {
-                var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
-                return result;
+                return await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
             }
             finally
             {
@@ -79,8 +78,7 @@ namespace IXNOLIO.AMA.DongleTransport.GATT
             });
             try
             {
-                var result = await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
-                return result;
+                return await AttributeClientTaskCompletionSource.Task.TimeoutAfter(2000);
             }
             finally
             {
