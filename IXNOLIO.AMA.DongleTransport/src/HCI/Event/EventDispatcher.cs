@@ -34,7 +34,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
 
         public event EventDelegates.ProcedureCompletedDelegate ProcedureCompletedReceived;
 
-        public event EventDelegates.GroupFoundDelegate GroupFoundReceivedReceived;
+        public event EventDelegates.GroupFoundDelegate GroupFoundReceived;
 
         public static IEventDispatcher GetInstance()
         {
@@ -80,7 +80,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
                         ProcedureCompletedReceived?.Invoke(procedureCompleted);
                         break;
                     case GroupFoundEvent groupFound:
-                        GroupFoundReceivedReceived?.Invoke(groupFound);
+                        GroupFoundReceived?.Invoke(groupFound);
                         break;
                 }
             }

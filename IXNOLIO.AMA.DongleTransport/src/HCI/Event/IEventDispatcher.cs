@@ -18,7 +18,7 @@ namespace IXNOLIO.AMA.DongleTransport.HCI.Event
 
         event EventDelegates.ProcedureCompletedDelegate ProcedureCompletedReceived;
 
-        event EventDelegates.GroupFoundDelegate GroupFoundReceivedReceived;
+        event EventDelegates.GroupFoundDelegate GroupFoundReceived;
 
         void OnHciEventReceived(object sender, HciEventArgs args);
     }
