@@ -29,9 +29,9 @@ namespace IXNOLIO.AMA.DongleTransport.ComPort
 
             if (portInterface.Open())
             {
-                var manager = new ComDataListener(portInterface);
-                manager.HciEventReceived += EventDispatcher.GetInstance().OnHciEventReceived;
-                manager.StartListen();
+                var listener = new ComDataListener(portInterface);
+                listener.HciEventReceived += EventDispatcher.GetInstance().OnHciEventReceived;
+                listener.StartListen();
 
                 IsStarted = true;
             }
