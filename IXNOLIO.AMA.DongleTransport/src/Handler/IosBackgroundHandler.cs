@@ -31,7 +31,7 @@ namespace IXNOLIO.AMA.DongleTransport.Handler
         /// If no matching advertisement arrives for 4 seconds after the last activity, active
         /// scanning restarts.
         /// </summary>
-        private static readonly TimeSpan ValidFor = TimeSpan.FromSeconds(4);
+        private static readonly TimeSpan ValidFor = TimeSpan.FromSeconds(Options.TIMEOUT_IOS_BACKGROUND);
         private readonly IConnection connectionToWatchFor;
         private readonly List<string> overflowDataToWatchFor = new List<string>();
 
