@@ -18,7 +18,7 @@ namespace IXNOLIO.AMA.NativeTransport.Handler
         /// <summary>
         /// The time the BT-Address is considered valid
         /// </summary>
-        private static readonly TimeSpan ValidFor = TimeSpan.FromSeconds(4);
+        private static readonly TimeSpan ValidFor = TimeSpan.FromSeconds(Options.TIMEOUT_IOS_BACKGROUND);
 
         /// <summary>
         /// Signaling the change of Advertisement behaviour of a paired device, requesting
