@@ -725,12 +725,11 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         {
             if (IsPaired)
             {
-                var tsp = GattSession.FromDeviceIdAsync(BluetoothLeDevice.BluetoothDeviceId);
-                var gs = await tsp;
-                Log.Trace($"Actual {nameof(gs.SessionStatus)} is '{gs.SessionStatus}'.");
+                var session = await GattSession.FromDeviceIdAsync(BluetoothLeDevice.BluetoothDeviceId);
+                Log.Trace($"Actual {nameof(session.SessionStatus)} is '{session.SessionStatus}'.");
                 // Asks Windows to keep the link open while this session object exists.
-                gs.MaintainConnection = true;
-                gattSession = gs;
+                session.MaintainConnection = true;
+                gattSession = session;
             }
         }
 
