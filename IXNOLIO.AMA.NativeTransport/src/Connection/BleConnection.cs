@@ -204,8 +204,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 {
                     await ConnectBluetoothLeDeviceAsync();
                 }
-                bool listenersAdded = await AddListenersAsync();
-                connected = listenersAdded;
+                connected = await AddListenersAsync();
             }
             catch (Exception e)
             {
@@ -637,7 +636,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 {
                     Log.Info("The device " + bondedDeviceInfo.Id + " is bonded, will use it for communication.");
                     BluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(bondedDeviceInfo.Id);
-                    DeviceName = (string)bondedDeviceInfo.Properties[("System.ItemNameDisplay")];
+                    DeviceName = (string)bondedDeviceInfo.Properties["System.ItemNameDisplay"];
                 }
                 if (BluetoothLeDevice == null)
                 {
