@@ -327,10 +327,10 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         /// <summary>
         /// Set the actual Service
         /// </summary>
-        /// <param name="mock"></param>
-        internal void SetAmaService(IBleService mock)
+        /// <param name="service"></param>
+        internal void SetAmaService(IBleService service)
         {
-            amaService = mock;
+            amaService = service;
         }
 
         /// <summary>
