@@ -49,8 +49,7 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
                 string thresholdConfig = ConfigurationManager.AppSettings["signalThreshold"];
                 // A missing or invalid setting throws into the catch below and keeps the default
                 // of -90.
-                int thresholdOverride = int.Parse(thresholdConfig);
-                signalThreshold = thresholdOverride;
+                signalThreshold = int.Parse(thresholdConfig);
 
                 Log.Info($"Signalthreshold value is {signalThreshold} dBm");
             }
