@@ -23,16 +23,16 @@ namespace IXNOLIO.AMA.NativeTransport.Advertisements
             // Each section adds its type byte followed by its data bytes, without the length byte,
             // so two sections of 1 and 2 bytes give 5 bytes.
             var advData = new byte[0];
-            foreach (var e in bleArgs.Advertisement.DataSections)
+            foreach (var section in bleArgs.Advertisement.DataSections)
             {
-                advData = advData.Concat(new byte[]{e.DataType}).ToArray();
-                if (e.Data != null)
+                advData = advData.Concat(new byte[]{section.DataType}).ToArray();
+                if (section.Data != null)
                 {
-                    advData = advData.Concat(e.Data?.ToArray()).ToArray();
+                    advData = advData.Concat(section.Data.ToArray()).ToArray();
                 }
             }
             // OverflowData stays null when the event args or advertisement is null.
-            OverflowData = advData.ToArray().ToHex();
+            OverflowData = advData.ToHex();
         }
 
         public string OverflowData { get; set; }
