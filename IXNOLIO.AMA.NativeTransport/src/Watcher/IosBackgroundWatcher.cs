@@ -14,8 +14,8 @@ namespace IXNOLIO.AMA.NativeTransport.Watcher
 
         protected override void ConfigureWatcher()
         {
-            var iosBackgroundAdvertisement = new BluetoothLEManufacturerData {CompanyId = 76};
-            Watcher.AdvertisementFilter.Advertisement.ManufacturerData.Add(iosBackgroundAdvertisement);
+            var iosManufacturerData = new BluetoothLEManufacturerData {CompanyId = 76};
+            Watcher.AdvertisementFilter.Advertisement.ManufacturerData.Add(iosManufacturerData);
         }
 
         protected override bool Filter(BluetoothLEAdvertisementReceivedEventArgs args)
