@@ -204,8 +204,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 {
                     await ConnectBluetoothLeDeviceAsync();
                 }
-                bool listenersAdded = await AddListenersAsync();
-                connected = listenersAdded;
+                connected = await AddListenersAsync();
             }
             catch (Exception e)
             {
@@ -328,10 +327,10 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         /// <summary>
         /// Set the actual Service
         /// </summary>
-        /// <param name="mock"></param>
-        internal void SetAmaService(IBleService mock)
+        /// <param name="service"></param>
+        internal void SetAmaService(IBleService service)
         {
-            amaService = mock;
+            amaService = service;
         }
 
         /// <summary>
@@ -637,7 +636,7 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
                 {
                     Log.Info("The device " + bondedDeviceInfo.Id + " is bonded, will use it for communication.");
                     BluetoothLeDevice = await BluetoothLEDevice.FromIdAsync(bondedDeviceInfo.Id);
-                    DeviceName = (string)bondedDeviceInfo.Properties[("System.ItemNameDisplay")];
+                    DeviceName = (string)bondedDeviceInfo.Properties["System.ItemNameDisplay"];
                 }
                 if (BluetoothLeDevice == null)
                 {
@@ -725,12 +724,11 @@ namespace IXNOLIO.AMA.NativeTransport.Connection
         {
             if (IsPaired)
             {
-                var tsp = GattSession.FromDeviceIdAsync(BluetoothLeDevice.BluetoothDeviceId);
-                var gs = await tsp;
-                Log.Trace($"Actual {nameof(gs.SessionStatus)} is '{gs.SessionStatus}'.");
+                var session = await GattSession.FromDeviceIdAsync(BluetoothLeDevice.BluetoothDeviceId);
+                Log.Trace($"Actual {nameof(session.SessionStatus)} is '{session.SessionStatus}'.");
                 // Asks Windows to keep the link open while this session object exists.
-                gs.MaintainConnection = true;
-                gattSession = gs;
+                session.MaintainConnection = true;
+                gattSession = session;
             }
         }
 
