@@ -37,7 +37,7 @@ namespace SystrayGUI {
         /// Return in the password box confirms the dialog, the same as pressing OK.
         /// </summary>
         private void TxtPwd_KeyUp(object sender, KeyEventArgs e) {
-            if (e.Key == Key.Return || e.Key == Key.Return) {
+            if (e.Key == Key.Enter || e.Key == Key.Return) {
                 DialogResult = true;
                 Close();
             }
