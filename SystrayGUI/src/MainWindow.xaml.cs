@@ -211,7 +211,7 @@ namespace SystrayGUI {
                 // continues with the rest.
                 foreach (CertificateControl selectedControl in CertList.SelectedItems) {
                     try {
-                        await Task.Run(() => CertificateUtils.DeleteCertificate(selectedControl.Certificate));;
+                        await Task.Run(() => CertificateUtils.DeleteCertificate(selectedControl.Certificate));
                     } catch (Exception) {
                         MessageBoxEx.Show(this, GetMessage("ErrorDelete", selectedControl.Certificate.SerialNumber),
                             GetMessage("Error"));
