@@ -76,8 +76,8 @@ namespace SystrayGUI.Certificates
             {
                 // Keeps 18 characters from each end around "...". A 50-character serial becomes 18
                 // + 3 + 18 = 39 characters.
-                int delete = (maxLen - 3) / 2;
-                serial = serial.Substring(0, delete) + "..." + serial.Substring(serial.Length - delete);
+                int keep = (maxLen - 3) / 2;
+                serial = serial.Substring(0, keep) + "..." + serial.Substring(serial.Length - keep);
             }
 
             if (privateParameters is RsaPrivateCrtKeyParameters)
